@@ -1,0 +1,248 @@
+using System;
+using System.Drawing;
+using System.Threading;
+using System.Runtime.InteropServices;
+using System.IO;
+using System.Windows.Forms;
+using solvetra;
+
+namespace telviRio
+{
+
+    public class ProgressForm : System.Windows.Forms.Form
+    {
+        #region system menu
+        private const int WM_SYSCOMMAND = 0x112;
+        private int SYSMENU_ABOUT_ID = 0x1;
+        private const int MF_STRING = 0x0;
+        private const int MF_SEPARATOR = 0x800;
+
+        [DllImport("user32.dll", EntryPoint = "GetSystemMenu", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern IntPtr GetSystemMenu(IntPtr hWnd, bool bRevert);
+        [DllImport("user32.dll", EntryPoint = "AppendMenu", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern bool AppendMenu(IntPtr hMenu, int uFlags, int uIDNewItem, string lpNewItem);
+        private string _title = string.Empty;
+        public string Title
+        {
+            get => _title;
+            set
+            {
+                _title = value;
+                Text = _title;
+            }
+        }
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            System.IntPtr systemMenu = GetSystemMenu(this.Handle, false);
+            AppendMenu(systemMenu, MF_SEPARATOR, 0, string.Empty);       // Add a separator
+            AppendMenu(systemMenu, MF_STRING, SYSMENU_ABOUT_ID, "&Pokaż przeglądarkę");
+        }
+
+
+        protected override void WndProc(ref Message m)
+        {
+            base.WndProc(ref m);
+            if ((m.Msg == WM_SYSCOMMAND) && ((int)m.WParam == SYSMENU_ABOUT_ID))
+            {
+                ShowBrowser(true);
+            }
+        }
+        #endregion
+
+
+
+        public bool isEnd = false;
+        public string labelTopText = null;
+        protected ProgressBar progressBar1;
+        protected Label labelTop;
+        public string logFilePath = null;
+        public bool isShown = false;
+        private bool _manualShow = false;
+        private int _progressBarValue;
+
+        private int _actualProgress = 0;
+
+        public virtual void Init()
+        {
+            SaveFileLog("----------------------THREAD START----------------------", false);
+            try
+            {
+                InitializeComponent();
+                if (Start())
+                {
+                    Show();
+                    Application.Run();
+                }
+            }
+            catch (Exception ex)
+            {
+                ThreadAbortFunction(400, ex.Message);
+            }
+        }
+
+
+        public virtual bool Start()
+        {
+            return true;
+        }
+
+        protected virtual void InitializeComponent()
+        {
+            progressBar1 = new ProgressBar()
+            {
+                Size = new Size(526, 88),
+                TabIndex = 1,
+                Dock = DockStyle.Fill,
+                UseWaitCursor = true
+            };
+            Controls.Add(progressBar1);
+            labelTop = new Label()
+            {
+                Size = new Size(526, 30),
+                TabIndex = 1,
+                Dock = DockStyle.Top
+            };
+
+            if (string.IsNullOrEmpty(labelTopText) == false)
+            {
+                labelTop.Text = labelTopText;
+                Controls.Add(labelTop);
+            }
+
+            Icon = solvetra.Resource1.solvetra;
+            FormClosed += BrowserScratch_FormClosed;
+            KeyDown += BrowserScratch_KeyDown;
+            AutoScaleDimensions = new SizeF(6F, 13F);
+            AutoScaleMode = AutoScaleMode.Font;
+            MaximizeBox = false;
+            MinimizeBox = false;
+            Name = "PZSigner";
+            TopMost = true;
+            UseWaitCursor = true;
+            ResumeLayout(false);
+            PerformLayout();
+        }
+
+
+
+        protected virtual void BrowserScratch_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            if (isEnd)
+            {
+                ThreadAbortFunction(0, "OK");
+                return;
+            }
+
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                LogWriter.ResultFile("Operacja została przerwana przez użytkownika (1)", true, 100, false);
+            }
+            else
+            {
+                ThreadAbortFunction(0, "OK");
+            }
+        }
+
+        protected void SaveFileLog(string logMessage, bool force = false)
+        {
+            if (!force)
+            {
+                return;
+            }
+            var repetiton = false;
+            do
+            {
+                try
+                {
+                    if (logFilePath != null)
+                    {
+                        var logMessageComplete = DateTime.Now.ToShortDateString() + @" " + DateTime.Now.ToLongTimeString() + @"|" + logMessage;
+                        StreamWriter streamWriter = new StreamWriter(logFilePath, true);
+                        streamWriter.WriteLine(logMessageComplete);
+                        streamWriter.Close();
+                    }
+
+                    repetiton = true;
+                }
+
+                catch (Exception)
+                {
+                    Thread.Sleep(100);
+                }
+
+            } while (repetiton == false);
+
+        }
+
+        protected virtual void ThreadAbortFunction(int exitCode, string outData)
+        {
+            if (isEnd)
+            {
+                LogWriter.ResultFile(outData, false, 1, true);
+            }
+            Environment.Exit(exitCode);
+        }
+
+        public virtual void Progress(int value, string text)
+        {
+
+            if (_actualProgress != value)
+            {
+                _actualProgress = value;
+                SaveFileLog("progress: " + value, false);
+
+                if (progressBar1 != null)
+                {
+                    if (progressBar1.InvokeRequired)
+                    {
+                        _progressBarValue = value;
+                        progressBar1.Invoke((System.Delegate)new System.Action(ProgressInvoke));
+
+                    }
+                    else
+                    {
+                        progressBar1.Value = value;
+                    }
+
+                }
+
+            }
+
+            Text = _title + ": " + text;
+
+        }
+
+        private void ProgressInvoke()
+        {
+            progressBar1.Value = _progressBarValue;
+        }
+
+        protected void BrowserScratch_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Control && e.KeyValue == 89)
+            {
+                ShowBrowser(true);
+            }
+        }
+        public virtual void ShowBrowser(bool manualShow = false)
+        {
+
+            if (manualShow)
+            {
+                _manualShow = true;
+            }
+
+            isShown = true;
+        }
+        public virtual bool HideBrowser()
+        {
+            if (isShown == false || _manualShow == true)
+            {
+                return false;
+            }
+            isShown = false;
+            return true;
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System.IO;
+using System.Net;
+using System;
+
+namespace solvetra.BrowserDetect.BrowsersDownload
+{
+    public abstract class BrowserDownload : IBrowserDownload
+    {
+        public string browserFileName = "browserFileName.exe";
+        public abstract bool install();
+
+        public bool download()
+        {
+            try
+            {
+                this.getChrome();
+            }
+            catch (Exception)
+            {
+                new LogWriter($"Unsupported error while downloading for Chrome");
+            }
+            return true;
+        }
+
+        public bool downloadBrowser(string browserDownloadPath, bool createFileIfNotExists = false)
+        {
+            string fileFullLocation = downloadedFileFullPath();
+
+            if (createFileIfNotExists && !File.Exists(fileFullLocation)) File.Create(fileFullLocation).Dispose();
+            using (WebClient client = new WebClient())
+            {
+                client.DownloadFile(browserDownloadPath, fileFullLocation);
+            }
+            new LogWriter($"Browser has been downloaded");
+            return true;
+        }
+
+        protected string downloadedFileFullPath()
+        {
+            string currentDir = getBrowserDownloadDirectoryFullPath();
+            char backSlash = Path.DirectorySeparatorChar;
+            string fileFullPath = $"{currentDir}{backSlash}{this.browserFileName}";
+            return fileFullPath;
+        }
+
+        protected string getBrowserDownloadDirectoryFullPath()
+        {
+            string currentDir = Directory.GetCurrentDirectory();
+            return currentDir;
+        }
+
+        protected abstract bool getChrome();
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace solvetra.BrowserDetect.Browsers
+{
+    public interface IBrowser
+    {
+        Version version();
+        String type();
+        String driver();
+    }
+}

@@ -1,0 +1,8 @@
+namespace solvetra.BrowserDetect.BrowsersDownload
+{
+    interface IBrowserDownload
+    {
+        bool download();
+        bool install();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace solvetra.BrowserDetect.Os
+{
+    public interface IOs
+    {
+        String type();
+    }
+}

@@ -1,0 +1,6 @@
+namespace SolveTra.Common.Enums;
+public enum EndpointsEnum
+{
+	Solvetra,
+	CheckInstalledApps
+}

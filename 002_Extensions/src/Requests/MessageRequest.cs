@@ -1,0 +1,5 @@
+namespace SolveTra.Common.Models;
+public class MessageRequest : BaseRequest 
+{
+	public string? Args { get; set; }
+}

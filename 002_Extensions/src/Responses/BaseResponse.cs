@@ -1,0 +1,6 @@
+namespace SolveTra.Common.Models;
+
+public class BaseResponse
+{
+	public string? RequestId { get; set; }
+}
