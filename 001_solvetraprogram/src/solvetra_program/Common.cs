@@ -24,7 +24,7 @@ using solvetra.classes.Models;
 
 namespace solvetra
 {
-    class TwojEpitStatus
+    class GeneralScriptureStatus
     {
         public int status;
         public string value;
@@ -201,6 +201,17 @@ namespace solvetra
         }
         public void LogWrite(string logMessage)
         {
+            m_exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            try
+            {
+                using (StreamWriter w = File.AppendText(Path.Combine(m_exePath, "log.txt")))
+                {
+                    Log(logMessage, w);
+                }
+            }
+            catch (Exception)
+            {
+            }
         }
         public void Log(string logMessage, TextWriter txtWriter)
         {
@@ -217,7 +228,7 @@ namespace solvetra
             {
             }
         }
-        public static void ResultFile(string message, bool error = false, int exitStatus = 1, bool logToFile = true)
+        public static void ResultFile(string message, bool error = false, int resultCode = 1, bool logToFile = true)
         {
             if (logToFile)
             {
@@ -235,7 +246,7 @@ namespace solvetra
             if (error)
             {
                 Console.Error.WriteLine(message);
-                Environment.Exit(exitStatus);
+                Environment.Exit(resultCode);
             }
         }
 

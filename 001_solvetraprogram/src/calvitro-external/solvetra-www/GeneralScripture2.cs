@@ -24,6 +24,7 @@ using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using  solvetra.classes.wse.epuap;
+using MessageBox = System.Windows.Forms.MessageBox;
 using solvetra.ParamsParser;
 using solvetra.projects;
 

@@ -11,7 +11,7 @@ namespace solvetra.ParamsParser
 {
     class EDeliveryParser : AbstractParser
     {
-        protected int argumentsExpectedCount { get; private set; } = 7;
+        protected int argumentsExpectedCount { get; private set; } = 12;
         public bool ChangeContext { get; set; }
         
         public EDeliveryModel Model { get; private set; }

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using solvetra.classes.AppClasses;
 using solvetra.classes.WelteTix;
 using solvetra.classes.Helpers;
-using solvetra.classes.MessageBox;
 using solvetra.classes.Models;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;

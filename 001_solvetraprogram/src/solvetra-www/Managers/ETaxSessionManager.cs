@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using solvetra.classes.AppClasses;
 using solvetra.classes.WelteTix;
-using solvetra.classes.MessageBox;
 using solvetra.classes.Models;
 using solvetra.classes.Helpers;
 

@@ -8,17 +8,11 @@ using SolveTra.Common.Enums;
 using SolveTra.Common.Extensions;
 using solvetra.classes.AppClasses;
 using solvetra.classes.WelteTix;
-using solvetra.classes.Exceptions;
 using solvetra.classes.Helpers;
 using solvetra.classes.Models;
-using solvetra.classes.SoftMarkerClasses;
 using solvetra.classes.ParamsParser;
-using solvetra.impl.Languages;
-using solvetra.Languages;
 using solvetra.Managers;
-using solvetra.repository;
 using solvetra.WebActivity.LoginService;
-using SolveTraGUI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Image = System.Drawing.Image;
@@ -281,7 +275,7 @@ namespace solvetra.projects.eTaxOffice
             {
                 var result = await InsertFieldsAsync(formStep, totalFields);
 
-                isValueInserted = result == FieldWriteStatus.Save;
+                isValueInserted = result == FieldWriteStatus.SaveSuccessful;
 
                 if (await webViewTools.CheckForErrors())
                 {
@@ -334,7 +328,7 @@ namespace solvetra.projects.eTaxOffice
             var fieldWriteStatus = FieldWriteStatus.None;
 
             if (formStep.Fields.Count == 0)
-                return FieldWriteStatus.Save;
+                return FieldWriteStatus.SaveSuccessful;
 
             foreach (var field in formStep.Fields)
             {
@@ -369,11 +363,11 @@ namespace solvetra.projects.eTaxOffice
 
             if (isValueInserted)
             {
-                currentStatus |= FieldWriteStatus.Loaded | FieldWriteStatus.Save;
+                currentStatus |= FieldWriteStatus.Loaded | FieldWriteStatus.SaveSuccessful;
             }
             else
             {
-                currentStatus |= FieldWriteStatus.Loaded | FieldWriteStatus.SaveFail;
+                currentStatus |= FieldWriteStatus.Loaded | FieldWriteStatus.SaveFailed;
             }
 
             if (!string.IsNullOrEmpty(field.MessageAfterInsertError))
@@ -393,7 +387,7 @@ namespace solvetra.projects.eTaxOffice
         {
             if (field.InsertAttempts > 0)
             {
-                currentStatus |= FieldWriteStatus.LoadFail | FieldWriteStatus.SaveFail;
+                currentStatus |= FieldWriteStatus.NotLoaded | FieldWriteStatus.SaveFailed;
             }
 
             return currentStatus;

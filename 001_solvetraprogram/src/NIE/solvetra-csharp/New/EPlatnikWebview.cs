@@ -118,40 +118,40 @@ namespace solvetra
                 //Przejdź do sekcji import plików KEDU
                 if (!await webViewTools.WaitForText("Witamy w kreatorze importu dokumentów z KEDU", 500, 20))
                 {
-                    ThreadAbortFunction("Nie można przejść do formularza. Sprawdź, czy posiadasz na swoim koncie w PUE ZUS właściwą rolę", startBrowser: false);
+                    ThreadAbortFunction("Nie można przejść do formularza. Sprawdź, czy posiadasz na swoim koncie w PUE ZUS właściwą rolę", false);
                 }
                 await webView.ExecuteScriptAsync("document.querySelector('span[widgetid=\"Import dokumentów z KEDU_dalej\"] > span').click()");
 
                 if (!await webViewTools.WaitForText("Wybór dokumentów", 500, 20))
                 {
-                    ThreadAbortFunction("Nie można przejść do formularza, krok 2", startBrowser: false);
+                    ThreadAbortFunction("Nie można przejść do formularza, krok 2", false);
                 }
                 await webView.ExecuteScriptAsync("document.querySelector('span[widgetid=\"Import dokumentów z KEDU_dalej\"] > span').click()");
 
                 if (!await webViewTools.WaitForText("Lista dokumentów synchronizujących kartoteki z plikiem KEDU", 500, 20))
                 {
-                    ThreadAbortFunction("Nie można przejść do formularza, krok 3", startBrowser: false);
+                    ThreadAbortFunction("Nie można przejść do formularza, krok 3", false);
                 }
 
                 //Pobierz dane autoryzujące
                 Progress(50, "Pobieranie danych autoryzujących");
                 if (!await getAuthData())
                 {
-                    ThreadAbortFunction("Nie można pobrać danych sesji", startBrowser: false);
+                    ThreadAbortFunction("Nie można pobrać danych sesji", false);
                 }
 
                 //ImportKedu_wyborDanych
                 Progress(60, "Import KEDU- pobieranie danych");
                 if (!await ImportKedu_wyborDanych())
                 {
-                    ThreadAbortFunction("Nie można importować plików KEDU", startBrowser: false);
+                    ThreadAbortFunction("Nie można importować plików KEDU", false);
                 }
 
                 //uploadFile
                 Progress(70, "Przesyłanie pliku");
                 if (!await uploadFile())
                 {
-                    ThreadAbortFunction("Nie można wysłać pliku", startBrowser: false);
+                    ThreadAbortFunction("Nie można wysłać pliku", false);
                 }
 
                 //eplZapiszDokument
@@ -161,7 +161,7 @@ namespace solvetra
                 {
                     string message = "Nie można zapisać pliku. ";
                     if (responseZapiszDokument != null && responseZapiszDokument.blad != null && !string.IsNullOrEmpty(responseZapiszDokument.blad.opis)) message += responseZapiszDokument.blad.opis;
-                    ThreadAbortFunction(message, startBrowser: false);
+                    ThreadAbortFunction(message, false);
                 }
 
                 //importDokumentowGrid
@@ -169,7 +169,7 @@ namespace solvetra
                 importDokumentowResponse importDokumentowList = await importDokumentowGrid();
                 if (importDokumentowList == null || importDokumentowList.items == null)
                 {
-                    ThreadAbortFunction("Nie można zaimportować listy dokumentów.", startBrowser: false);
+                    ThreadAbortFunction("Nie można zaimportować listy dokumentów.", false);
                 }
                 else
                 {
@@ -181,9 +181,9 @@ namespace solvetra
                     }
 
                     await webView.ExecuteScriptAsync("document.querySelector('span[widgetid=\"Import dokumentów z KEDU_dalej\"] > span').click()");
-                    Progress(100);
+                    Progress(100, "Zaimportowano plik");
                     logWriter.LogWrite("Zakończono importowanie pliku");
-                    ShowBrowser(waitLogin: false);
+                    ShowBrowser(false);
                     //Pokaż informację o poprawności
                     WebActivity.AlertService.Alert2.Show(webView2, "Wybierz formularz i następnie kliknij Edytuj lub Wyślij");
                     isEnd = true;
@@ -225,8 +225,8 @@ namespace solvetra
                     }
                     else
                     {
-                        ShowBrowser(waitLogin: false);
-                        WebActivity.MessageBox.Show("W e-Płatniku nie ma firmy z NIP: " + xmlNIP + ". Wybierz odpowiednią firmę.", header: "Informacja");
+                        ShowBrowser(false);
+                        WebActivity.MessageBox.Show("W e-Płatniku nie ma firmy z NIP: " + xmlNIP + ". Wybierz odpowiednią firmę.", title: "Informacja");
                         return false;
                     }
                 }
@@ -258,7 +258,7 @@ namespace solvetra
             }
             catch (Exception e)
             {
-                ThreadAbortFunction($"Nie udało się zapisać pliku. Error: {e.Message}", startBrowser: false);
+                ThreadAbortFunction($"Nie udało się zapisać pliku. Error: {e.Message}", false);
             }
 
             return null;
@@ -282,7 +282,7 @@ namespace solvetra
             }
             catch (Exception e)
             {
-                ThreadAbortFunction($"Nie udało się zapisać pliku. Error: {e.Message}", startBrowser: false);
+                ThreadAbortFunction($"Nie udało się zapisać pliku. Error: {e.Message}", false);
             }
 
             return null;
@@ -308,7 +308,7 @@ namespace solvetra
             }
             catch (Exception e)
             {
-                ThreadAbortFunction($"Nie udało się załadować pliku. Error: {e.Message}", startBrowser: false);
+                ThreadAbortFunction($"Nie udało się załadować pliku. Error: {e.Message}", false);
                 success = false;
             }
 
@@ -332,7 +332,7 @@ namespace solvetra
             }
             catch (Exception e)
             {
-                ThreadAbortFunction($"Nie udało się wyczyścić listy. Error: {e.Message}", startBrowser: false);
+                ThreadAbortFunction($"Nie udało się wyczyścić listy. Error: {e.Message}", false);
             }
 
             return false;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using solvetra.classes.AppClasses;
 using solvetra.classes.Helpers;
-using solvetra.classes.MessageBox;
 using solvetra.ParamsParser;
 using solvetra.WebActivity;
 using solvetra.WebActivity.LoginService;

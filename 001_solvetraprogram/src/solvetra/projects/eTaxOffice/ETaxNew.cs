@@ -2,7 +2,6 @@ using solvetra.classes;
 using solvetra.classes.WelteTix;
 using solvetra.classes.Models;
 using solvetra.classes.ParamsParser;
-using solvetra.extensions;
 using solvetra.Managers;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;

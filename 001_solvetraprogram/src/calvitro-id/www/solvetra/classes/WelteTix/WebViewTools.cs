@@ -360,9 +360,9 @@ namespace solvetra.classes.WelteTix
             return valueJS == "true";
         }
 
-        public async Task AddClickListener(string divId, string attribute, string message)
+        public async Task AddClickListener(string elementId, string attribute, string message)
         {
-            await webView.ExecuteScriptAsync($"calviTro.addClickListener({JsString(attribute)}, {JsString(divId)}, {JsString(message)});");
+            await webView.ExecuteScriptAsync($"calviTro.addClickListener({JsString(attribute)}, {JsString(elementId)}, {JsString(message)});");
         }
 
         /* Funkcja dedykowana na każdy e-Formularz, do zmiany wartości odpowiednio dynamicznych pól Date (wymaga by wpisać/wyczyścić element 
@@ -393,7 +393,7 @@ namespace solvetra.classes.WelteTix
         Funkcja służy do sprawdzenia czy dynamiczny content o określonym selectorze został załadowany - metoda dedykowana na e-urząd
          */
 
-        public async Task<bool> WaitForDynamicElement(string selector, int insertAttempts)
+        public async Task<bool> WaitForDynamicElement(string selector, int insertAttempts = 0)
         {
             var isCorrectlyInserted = false;
             int attempts = 0;
@@ -417,7 +417,7 @@ namespace solvetra.classes.WelteTix
         */
 
 
-        public async Task<bool> WaitForDynamicDiv(string selector, string selectorId, int insertAttempts)
+        public async Task<bool> WaitForDynamicDiv(string selector, string selectorId, int insertAttempts = 0)
         {
             var isCorrectlyInserted = false;
             int attempts = 0;
@@ -544,7 +544,7 @@ namespace solvetra.classes.WelteTix
             return result == value;
         }
 
-        internal async Task<bool> SetValueInFieldsetChecboxByLabels(string fieldset, string attribute, System.Collections.Generic.List<string> fieldsetCheckBoxes, bool isEform)
+        internal async Task<bool> SetValueInFieldsetChecboxByLabels(string fieldset, string attribute, System.Collections.Generic.List<string> fieldsetCheckBoxes, bool isEform = false)
         {
             var success = false;
             var labelArray = fieldsetCheckBoxes.ToArray();
