@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using solvetra;
+using solvetra.BrowserDetect;
+using solvetra.classes.FileOperation;
+using solvetra.classes.Helpers;
+using solvetra.WelteTix;
+using Xunit;
+
+namespace SolveTra.Tests
+{
+    public class HelpersTests : IDisposable
+    {
+        private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(_folder, true);
+        }
+
+        [Fact]
+        public void LogWriterWritesTheResultFileAndAppendsToTheLog()
+        {
+            LogWriter.ResultFilePath = Path.Combine(_folder, "wynik.txt");
+            var message = "wynik " + Guid.NewGuid();
+
+            LogWriter.ResultFile(message);
+            new LogWriter("drugi " + message);
+
+            Assert.Equal(message, File.ReadAllText(LogWriter.ResultFilePath));
+            var log = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(typeof(LogWriter).Assembly.Location), "log.txt"));
+            Assert.EndsWith(": " + message, log[log.Length - 2]);
+            Assert.EndsWith(": drugi " + message, log[log.Length - 1]);
+        }
+
+        [Fact]
+        public void FileHelperSeparatesPdfFromOtherFiles()
+        {
+            foreach (var name in new[] { "a.pdf", "B.PDF", "c.txt", "d.xml" })
+            {
+                File.WriteAllText(Path.Combine(_folder, name), name);
+            }
+
+            Assert.Equal(new[] { "B.PDF", "a.pdf" }, FileHelper.GetPdfFilesFromDirectory(_folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(new[] { "c.txt", "d.xml" }, FileHelper.GetNonPdfFiles(_folder).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(" -d.xml", FileHelper.GetFileNamesFromDirectory(_folder, "*.xml", ", ", " -"));
+        }
+
+        [Fact]
+        public async Task ExternalProcessRunnerReturnsExitCodeAndStandardError()
+        {
+            var response = await new ExternalProcessRunner().RunProcess("/bin/sh", "-c \"echo 'błąd podpisu' >&2; exit 3\"");
+
+            Assert.Equal(3, response.ExitCode);
+            Assert.Equal("błąd podpisu", response.Error.Trim());
+        }
+
+        [Fact]
+        public void ResourcesLoad()
+        {
+            Assert.Contains("window.calviTro =", EmbeddedResourceReader.ReadEmbeddedResource("solvetra.projects.eTaxOffice.ETaxScripts.js"));
+            Assert.Contains("window.calviTroLogin =", EmbeddedResourceReader.ReadEmbeddedResource("solvetra.classes.WebActivity.Login.LoginScripts.js"));
+            Assert.NotNull(Resource1.solvetra);
+        }
+
+        [Fact]
+        public void DetectorFindsChromeAndItsVersion()
+        {
+            var chrome = Path.Combine(_folder, "google-chrome");
+            File.WriteAllText(chrome, "#!/bin/sh\necho Google Chrome 131.0.6778.85\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + chrome).WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", _folder + ":" + path);
+            try
+            {
+                var browser = new Detector().getBrowsers().Single(b => b.type() == "chrome");
+
+                Assert.Equal(131, browser.version().major);
+                Assert.Equal(0, browser.version().minor);
+                Assert.Equal("6778.85", browser.version().patch);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+    }
+}
