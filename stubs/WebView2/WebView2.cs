@@ -20,13 +20,14 @@ namespace Microsoft.Web.WebView2.WinForms
             set => CoreWebView2.Navigate(value.AbsoluteUri);
         }
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
+            // The real control always completes later, through the UI thread's message loop.
+            await Task.Yield();
             if (CoreWebView2 == null)
             {
                 CoreWebView2 = new CoreWebView2(this);
             }
-            return Task.CompletedTask;
         }
 
         public Task<string> ExecuteScriptAsync(string script)

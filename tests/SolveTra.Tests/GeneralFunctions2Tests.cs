@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 using solvetra.WelteTix;
 using Xunit;
@@ -64,6 +65,7 @@ namespace SolveTra.Tests
 
         private static async Task<WebView2> Browser()
         {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             var webView2 = new WebView2();
             await webView2.EnsureCoreWebView2Async();
             return webView2;
