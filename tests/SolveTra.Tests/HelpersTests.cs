@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using solvetra;
 using solvetra.BrowserDetect;
+using solvetra.BrowserDetect.BrowsersDownload;
 using solvetra.classes.FileOperation;
 using solvetra.classes.Helpers;
 using solvetra.WelteTix;
@@ -63,6 +64,28 @@ namespace SolveTra.Tests
             Assert.Contains("window.calviTro =", EmbeddedResourceReader.ReadEmbeddedResource("solvetra.projects.eTaxOffice.ETaxScripts.js"));
             Assert.Contains("window.calviTroLogin =", EmbeddedResourceReader.ReadEmbeddedResource("solvetra.classes.WebActivity.Login.LoginScripts.js"));
             Assert.NotNull(Resource1.solvetra);
+        }
+
+        [Fact]
+        public void UnixBrowserDownloadReportsAFailedDownloadAndInstall()
+        {
+            var sudo = Path.Combine(_folder, "sudo");
+            File.WriteAllText(sudo, "#!/bin/sh\necho \"$@\" > \"$0.args\"\nexit 1\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + sudo).WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", _folder + ":" + path);
+            try
+            {
+                var download = new UnixBrowserDownload { browserFileName = Path.Combine("brak", "chrome.deb") };
+
+                Assert.False(download.download());
+                Assert.False(download.install());
+                Assert.Equal("apt install " + Path.Combine(Directory.GetCurrentDirectory(), "brak", "chrome.deb"), File.ReadAllText(sudo + ".args").Trim());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]

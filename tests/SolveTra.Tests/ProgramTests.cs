@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -72,6 +73,27 @@ namespace SolveTra.Tests
             Assert.Equal(new[] { "opis.txt", "pismo.pdf" }, model.Attachments.Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal("haslo", Member<EDeliveryParser>(project, "eDeliveryParser").epuapPass);
             Assert.Equal(ResultFile, LogWriter.ResultFilePath);
+        }
+
+        [Fact]
+        public void EDeliveryValidatesTheUploadedAttachments()
+        {
+            var attachments = Directory.CreateDirectory(Path.Combine(_folder, "zalaczniki")).FullName;
+            File.WriteAllText(Path.Combine(attachments, "pismo.pdf"), "a");
+            File.WriteAllText(Path.Combine(attachments, "opis.txt"), "b");
+            var validate = typeof(EDelivery).GetMethod("ValidateFiles", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            var project = Create("eDelivery", ResultFile, "", "", "AE:PL-1", "", "", "", "", "", attachments, "");
+            var uploaded = new List<UploadedFileInfo> { new UploadedFileInfo { FileName = "pismo.pdf", HasWarning = true, WarningContent = "zbyt duży" } };
+            var arguments = new object[] { uploaded, Member<EDeliveryModel>(project, "eDeliveryModel").Attachments, null, null };
+            Assert.False((bool)validate.Invoke(project, arguments));
+            Assert.Equal(2, ((List<string>)arguments[2]).Count);
+            Assert.Equal("Plik pismo.pdf ma ostrzeżenie: zbyt duży", Assert.Single((List<string>)arguments[3]));
+
+            _project.Dispose();
+            project = Create("eDelivery", ResultFile, "", "", "AE:PL-1", "", "", "", "", "", "", "");
+            arguments = new object[] { new List<UploadedFileInfo>(), Member<EDeliveryModel>(project, "eDeliveryModel").Attachments, null, null };
+            Assert.True((bool)validate.Invoke(project, arguments));
         }
 
         [Theory]
@@ -160,6 +182,7 @@ namespace SolveTra.Tests
             _project.Dispose();
             project = Create("eDelivery", ResultFile, "", "", "AE:PL-1", "", "", "", "", "", Path.Combine(_folder, "brak"), "");
             Assert.Empty(Member<EDeliveryModel>(project, "eDeliveryModel").Attachments);
+            Assert.Contains("eDelivery attachments folder cannot be read: ", File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Program).Assembly.Location), "log.txt")));
 
             Assert.Null(Program.CreateProject(new[] { "eFaktura" }));
             Assert.NotEqual(0, Program.Main(new string[0]));

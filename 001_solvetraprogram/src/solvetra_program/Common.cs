@@ -141,9 +141,12 @@ namespace solvetra
             return true;
         }
 
+        // kept here, so that the collector does not free the handler that the console still calls
+        private static HandlerRoutine _handler = new HandlerRoutine(ConsoleCtrlCheck);
+
         public static void Init()
         {
-            SetConsoleCtrlHandler(new HandlerRoutine(ConsoleCtrlCheck), true);
+            SetConsoleCtrlHandler(_handler, true);
         }
     }
 

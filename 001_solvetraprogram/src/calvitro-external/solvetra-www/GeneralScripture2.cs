@@ -648,7 +648,7 @@ namespace solvetra
             sendData = sendData.Replace("[TytulPisma]", T(_paramsParser.sgnatureTitle));
             sendData = sendData.Replace("[TrescPisma]", T(_paramsParser.sgnatureDescription));
             sendData = sendData.Replace("[RodzajPisma]", _paramsParser.signatureKind);
-            sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]", _paramsParser.signatureKindOther);
+            sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]", T(_paramsParser.signatureKindOther));
 
             var formDataSend = await generalFunctionsObj.readRequest(
                 "https://moj.gov.pl/nforms/api/PismoOgolneDoPodmiotuPublicznego/4.0.32/form-data",
@@ -669,7 +669,7 @@ namespace solvetra
         {
             if (s != null)
             {
-                return s.Replace("\"", "\\\"");
+                return HttpUtility.JavaScriptStringEncode(s);
             }
             return "";
         }

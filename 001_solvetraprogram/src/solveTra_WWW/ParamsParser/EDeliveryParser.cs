@@ -94,8 +94,9 @@ namespace solvetra.ParamsParser
                     {
                         Model.Attachments = System.IO.Directory.GetFiles(args[argIndex].Trim()).ToList();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        new LogWriter("eDelivery attachments folder cannot be read: " + ex.Message, false);
                         Model.Attachments = new List<string>();
                     }
                 }

@@ -207,7 +207,7 @@ namespace solvetra.WebActivity
             return form;
         }
         public static void Show(string message, string title = "Informacja") {
-            SynchronizationContext.Current.Post(delegate(object o)
+            (SynchronizationContext.Current ?? new SynchronizationContext()).Post(delegate(object o)
             {
                 System.Windows.Forms.MessageBox.Show(message, title);
             }, null);

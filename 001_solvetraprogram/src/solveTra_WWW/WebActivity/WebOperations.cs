@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Drawing;
 
@@ -39,6 +40,10 @@ namespace solvetra.WebActivity
                 }
             }
             catch (IOException)
+            {
+                return false;
+            }
+            catch (UnauthorizedAccessException)
             {
                 return false;
             }

@@ -634,7 +634,7 @@ namespace solvetra.projects.eTaxOffice
                 var upoStatus = (docId: string.Empty, externalDocumentId: string.Empty, docType: string.Empty);
                 while (attempt < 300 && string.IsNullOrEmpty(upoStatus.externalDocumentId))
                 {
-                    var item = JArray.Parse(await SendRequestAsync(HttpMethod.Post, "https://eurzad.datahub.mf.gov.pl/v1/document/documents", token, """
+                    var item = JsonConvert.DeserializeObject<JArray>(await SendRequestAsync(HttpMethod.Post, "https://eurzad.datahub.mf.gov.pl/v1/document/documents", token, """
                                 {
                                     "filter": {},
                                     "pagingOptions": {
@@ -646,7 +646,7 @@ namespace solvetra.projects.eTaxOffice
                                         "sortDirection": 2
                                     }
                             }
-                            """)).FirstOrDefault(item =>
+                            """))?.FirstOrDefault(item =>
                             {
                                 var sudmitDate = (DateTime)item["submitDate"];
                                 return sudmitDate >= _startDate

@@ -92,6 +92,10 @@ namespace solvetra
                 
                 Progress(20, "Załadowanie pliku");
                 _documentSigner = await initDocumentSigner();
+                if (_documentSigner == null)
+                {
+                    return;
+                }
                 this._idFile = GenerateRandomId();
                 if (await uploadFile(this._idFile, _documentSigner.SignRequestId) && !String.IsNullOrEmpty(_documentSigner.SignRequestUrl))
                 {
@@ -179,6 +183,7 @@ namespace solvetra
                         if (!response.IsSuccessStatusCode)
                         {
                             ThreadAbortFunction($"Nie udalo sie pobrac podpisanego pliku. HTTP status: {(int)response.StatusCode}");
+                            return;
                         }
                         var directory = Path.GetDirectoryName(paramsParser.filePath);
                         if (!String.IsNullOrEmpty(directory) && !Directory.Exists(directory))

@@ -251,7 +251,7 @@ namespace solvetra.projects.eDelivery
                 }
             }
 
-            return true;
+            return !errorMessages.Any() && !warningMessages.Any();
         }
 
 
@@ -506,7 +506,7 @@ namespace solvetra.projects.eDelivery
         public string Symbol { get; set; }
         public string Message { get; set; }
         public string CaseIdentifier { get; set; }
-        public List<string> Attachments { get; set; }
+        public List<string> Attachments { get; set; } = new List<string>();
     }
 
 

@@ -176,7 +176,7 @@ namespace solvetra.projects.eTaxOffice
                 while (attempt < maxAttempt && string.IsNullOrEmpty(upoStatus.DocId))
                 {
                     //dokumenty zawsze są w kolejnosci od najnowszego, wiec bierzemy 1 z listy pasujący do kryteriow
-                    var itemToken = JArray.Parse(await SendRequestAsync(HttpMethod.Post,
+                    var itemToken = JsonConvert.DeserializeObject<JArray>(await SendRequestAsync(HttpMethod.Post,
                         "https://eurzad.datahub.mf.gov.pl/v1/document/documents",
                         token,
                         @"{
@@ -190,7 +190,7 @@ namespace solvetra.projects.eTaxOffice
                                         ""sortDirection"": 2
                                     }
                             }"))
-                        .FirstOrDefault(item => {
+                        ?.FirstOrDefault(item => {
                             var s = (DateTime)item["submitDate"];
                             return s >= StartDate && s <= StartDate.AddMinutes(30) &&
                                 item["statusMessage"].ToString().Contains("Document_Status_DocumentReceived");

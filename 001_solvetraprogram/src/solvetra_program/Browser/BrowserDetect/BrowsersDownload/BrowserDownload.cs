@@ -13,13 +13,13 @@ namespace solvetra.BrowserDetect.BrowsersDownload
         {
             try
             {
-                this.getChrome();
+                return this.getChrome();
             }
             catch (Exception)
             {
                 new LogWriter($"Unsupported error while downloading for Chrome");
             }
-            return true;
+            return false;
         }
 
         public bool downloadBrowser(string browserDownloadPath, bool createFileIfNotExists = false)

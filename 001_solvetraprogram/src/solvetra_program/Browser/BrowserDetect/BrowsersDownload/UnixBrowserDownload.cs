@@ -20,11 +20,11 @@ namespace solvetra.BrowserDetect.BrowsersDownload
         {
             Process installChromePackageProcess = new Process()
             {
-                StartInfo = { FileName = "/bin/bash", Arguments = $"sudo apt install .{downloadedFileFullPath()}" }
+                StartInfo = { FileName = "sudo", Arguments = $"apt install \"{downloadedFileFullPath()}\"" }
             };
             installChromePackageProcess.Start();
             installChromePackageProcess.WaitForExit();
-            return true;
+            return installChromePackageProcess.ExitCode == 0;
         }
     }
 }

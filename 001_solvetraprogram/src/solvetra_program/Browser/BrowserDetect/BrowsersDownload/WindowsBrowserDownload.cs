@@ -21,7 +21,7 @@ namespace solvetra.BrowserDetect.BrowsersDownload
             new LogWriter($"Install browser, Start");
             var process = new Process()
             {
-                StartInfo = { FileName = downloadedFileFullPath(), Arguments = "/i \"C:\\Application.msi\"/qn" }
+                StartInfo = { FileName = downloadedFileFullPath(), Arguments = "/silent /install" }
             };
             process.Start();
             new LogWriter($"Install browser, before Wait");
