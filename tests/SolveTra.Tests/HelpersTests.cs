@@ -69,40 +69,40 @@ namespace SolveTra.Tests
         [Fact]
         public void UnixBrowserDownloadReportsAFailedDownloadAndInstall()
         {
-            var sudo = Path.Combine(_folder, "sudo");
-            File.WriteAllText(sudo, "#!/bin/sh\necho \"$@\" > \"$0.args\"\nexit 1\n");
-            System.Diagnostics.Process.Start("chmod", "+x " + sudo).WaitForExit();
-            var path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", _folder + ":" + path);
-            try
+            WithProgramOnPath("sudo", "echo \"$@\" > \"$0.args\"\nexit 1\n", () =>
             {
                 var download = new UnixBrowserDownload { browserFileName = Path.Combine("brak", "chrome.deb") };
 
                 Assert.False(download.download());
                 Assert.False(download.install());
-                Assert.Equal("apt install " + Path.Combine(Directory.GetCurrentDirectory(), "brak", "chrome.deb"), File.ReadAllText(sudo + ".args").Trim());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PATH", path);
-            }
+                Assert.Equal("apt install " + Path.Combine(Directory.GetCurrentDirectory(), "brak", "chrome.deb"), File.ReadAllText(Path.Combine(_folder, "sudo.args")).Trim());
+            });
         }
 
         [Fact]
         public void DetectorFindsChromeAndItsVersion()
         {
-            var chrome = Path.Combine(_folder, "google-chrome");
-            File.WriteAllText(chrome, "#!/bin/sh\necho Google Chrome 131.0.6778.85\n");
-            System.Diagnostics.Process.Start("chmod", "+x " + chrome).WaitForExit();
-            var path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", _folder + ":" + path);
-            try
+            WithProgramOnPath("google-chrome", "echo Google Chrome 131.0.6778.85\n", () =>
             {
                 var browser = new Detector().getBrowsers().Single(b => b.type() == "chrome");
 
                 Assert.Equal(131, browser.version().major);
                 Assert.Equal(0, browser.version().minor);
                 Assert.Equal("6778.85", browser.version().patch);
+            });
+        }
+
+        // Runs the check with a shell script of that name first on PATH
+        private void WithProgramOnPath(string name, string script, Action check)
+        {
+            var program = Path.Combine(_folder, name);
+            File.WriteAllText(program, "#!/bin/sh\n" + script);
+            System.Diagnostics.Process.Start("chmod", "+x " + program).WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", _folder + ":" + path);
+            try
+            {
+                check();
             }
             finally
             {
