@@ -5,7 +5,7 @@ const fs = require('node:fs');
 const path = require('node:path');
 const { JSDOM } = require('jsdom');
 
-const sources = path.join(__dirname, '..', '..', '001_solvetraprogram', 'src', 'solvetra');
+const sources = path.join(__dirname, '..', '..', 'solvetra', 'src', 'solvetra');
 const eTaxScripts = fs.readFileSync(path.join(sources, 'projects', 'eTaxOffice', 'ETaxScripts.js'), 'utf8');
 const loginScripts = fs.readFileSync(path.join(sources, 'classes', 'WebActivity', 'Login', 'LoginScripts.js'), 'utf8');
 
