@@ -154,8 +154,8 @@ namespace SolveTra.Tests
             var parser = Member<GeneralScriptureParser>(Assert.IsType<GeneralScripture2>(project), "_paramsParser");
             Assert.Equal("Urząd Miasta", parser.departmentName);
             Assert.Equal("/um/skrytka", parser.departmentUri);
-            Assert.Equal("Tytuł", parser.sgnatureTitle);
-            Assert.Equal("Treść", parser.sgnatureDescription);
+            Assert.Equal("Tytuł", parser.signatureTitle);
+            Assert.Equal("Treść", parser.signatureDescription);
             Assert.Equal("INNE", parser.signatureKind);
             Assert.Equal("Wniosek", parser.signatureKindOther);
             Assert.Equal(_folder, parser.attachmentsPath);

@@ -10,12 +10,9 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web;
-using System.Windows;
 using solvetra.classes.Models;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
-using Application = System.Windows.Forms.Application;
-using Cursor = System.Windows.Forms.Cursor;
 using MessageBox = solvetra.WebActivity.MessageBox;
 
 namespace solvetra {
@@ -252,8 +249,7 @@ namespace solvetra {
                 ResponseData response = await zusSendPostData(url, dataRequest);
                 if (response.isSuccess && response.requestUri.Equals(url))
                 {
-                    ImportResponse importResponse = JsonConvert.DeserializeObject<ImportResponse>(response.stringContent);
-                    return importResponse;
+                    return JsonConvert.DeserializeObject<ImportResponse>(response.stringContent);
                 }
                 else
                 {
@@ -281,8 +277,7 @@ namespace solvetra {
                 ResponseData response = await zusSendPostData(url, dataRequest);
                 if (response.isSuccess && response.requestUri.Equals(url))
                 {
-                    RolesExist rolesExist = JsonConvert.DeserializeObject<RolesExist>(response.stringContent);
-                    return rolesExist;
+                    return JsonConvert.DeserializeObject<RolesExist>(response.stringContent);
                 }
                 return null;
             }
@@ -358,8 +353,7 @@ namespace solvetra {
                 MultipartFormDataContent dataRequest = new MultipartFormDataContent();
                 dataRequest.Add(new StringContent(_uploaderId), "uploaderId");
                 ResponseData response = await zusSendPostData(url, dataRequest);
-                ListUploadedFilesResponse responseData = JsonConvert.DeserializeObject<ListUploadedFilesResponse>(response.stringContent);
-                return responseData;
+                return JsonConvert.DeserializeObject<ListUploadedFilesResponse>(response.stringContent);
                     
             }
             catch (Exception e)

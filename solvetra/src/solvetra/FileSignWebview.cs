@@ -277,9 +277,7 @@ namespace solvetra
             try
             {
                 string evaluation = await webView.ExecuteScriptAsync("document.getElementById('"+id+"')"+attr);
-                string value = webViewTools.Unescape(evaluation);
-
-                return value;
+                return webViewTools.Unescape(evaluation);
             }
             catch (Exception)
             {

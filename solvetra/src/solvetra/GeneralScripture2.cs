@@ -74,26 +74,26 @@ namespace solvetra
                 radios.Add(new RadioItem(AttachmentSignMethods.Kwalifikowany, "Podpis kwalifikowany"));
                 radios.Add(new RadioItem(AttachmentSignMethods.ProfilZaufany, "Profil zaufany"));
 
-                string message1 =
+                string description =
                     "Zgodnie z uchwałą NSA deklaracje powinny być przed wysyłką podpisane podpisem kwalifikowanym, tak aby podpis był widoczny na druku deklaracji. ";
 
                 var nonPdfFileArray =
                     FileHelper.GetNonPdfFiles(_paramsParser.attachmentsPath);
                 if (nonPdfFileArray.Length != 0)
                 {
-                    message1 += string.Format("Zostaną podpisane tylko pliki PDF. Inne pliki niż PDF nie zostaną podpisane (liczba innych plików: {0}). ", nonPdfFileArray.Length);
+                    description += string.Format("Zostaną podpisane tylko pliki PDF. Inne pliki niż PDF nie zostaną podpisane (liczba innych plików: {0}). ", nonPdfFileArray.Length);
                 }
 
-                message1 += "\n\nPliki PDF do podpisania: \n\n" + FileHelper.GetFileNamesFromDirectory(_paramsParser.attachmentsPath, "*.pdf", Environment.NewLine, " -");
+                description += "\n\nPliki PDF do podpisania: \n\n" + FileHelper.GetFileNamesFromDirectory(_paramsParser.attachmentsPath, "*.pdf", Environment.NewLine, " -");
 
-                string message2 = "Zgodnie z uchwałą NSA deklaracje powinny być przed wysyłką podpisane podpisem kwalifikowanym,\n" +
+                string tooltipText = "Zgodnie z uchwałą NSA deklaracje powinny być przed wysyłką podpisane podpisem kwalifikowanym,\n" +
                                   "tak aby podpis był widoczny na druku deklaracji. Zostaną podpisane tylko pliki PDF. Inne pliki\n" +
                                   " niż PDF nie zostaną podpisane (liczba innych plików: 1). Zgodnie z uchwałą NSA deklaracje powinny\n" +
                                   " być przed wysyłką podpisane podpisem kwalifikowanym, tak aby podpis był widoczny na druku deklaracji.\n" +
                                   " Zostaną podpisane tylko pliki PDF. Inne pliki niż PDF nie zostaną podpisane (liczba innych plików: 1). ";
 
-                string signMethodFromDialog = messageBox.FormRadioBox("Podpisywanie załączników", message1, radios,
-                    "Wybierz metodę podpisu", signatureMethod, message2);
+                string signMethodFromDialog = messageBox.FormRadioBox("Podpisywanie załączników", description, radios,
+                    "Wybierz metodę podpisu", signatureMethod, tooltipText);
                 signSettings.AttachmentSignMethod = signMethodFromDialog;
                 signSettings.Save();
 
@@ -162,7 +162,7 @@ namespace solvetra
             }
         }
 
-        protected override void BrowserScratch_FormClosed(object sender, FormClosedEventArgs e)
+        protected override void ProgressForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             if (!_statusEnded)
             {
@@ -186,7 +186,7 @@ namespace solvetra
         {
             
             var url = webView.Source;
-            if (!e.IsSuccess && !url.Contains("about:blank") && progressBar1.Visible)
+            if (!e.IsSuccess && !url.Contains("about:blank") && progressBar.Visible)
             {
                 if (_reloads < 10)
                 {
@@ -255,17 +255,17 @@ namespace solvetra
                     {
                         var title = await _getElementById("threadsForm:threadsDataTable:" + i +
                                                           ":linkSubjectThread", ".innerText", 1000);
-                        if (title == _paramsParser.sgnatureTitle + ".xml")
+                        if (title == _paramsParser.signatureTitle + ".xml")
                         {
                             // ReSharper disable once StringLiteralTypo
                             _clickElementById("threadsForm:threadsDataTable:" + i + ":linkSubjectThread");
-                            var fileHerf = await _getElementById("threadsForm:threadsDataTable:" + i +
+                            var fileHref = await _getElementById("threadsForm:threadsDataTable:" + i +
                                                                  ":threadDocumentsDataTable:" + i + ":linkSubject1", ".href", 10000);
-                            if (fileHerf != null && fileHerf != "")
+                            if (fileHref != null && fileHref != "")
                             {
-                                fileHerf = "https://epuap.gov.pl/warehouse/feDocContent?id=" +
-                                           fileHerf.Substring(60) + "&type=EPUAP_XML";
-                                webView2.Source = new Uri(fileHerf);
+                                fileHref = "https://epuap.gov.pl/warehouse/feDocContent?id=" +
+                                           fileHref.Substring(60) + "&type=EPUAP_XML";
+                                webView2.Source = new Uri(fileHref);
                                 return;
                             }
                         }
@@ -382,7 +382,7 @@ namespace solvetra
                     Progress(50, "Wypełnianie pisma");
 
                     _statusChooseContext = false;
-                    var result = await RunCalvitroMethod();
+                    var result = await SendScriptureFormData();
                     if (result)
                     {
                         await webView.ExecuteScriptAsync("window.removeAllListeners('beforeunload');");
@@ -417,9 +417,9 @@ namespace solvetra
                         await Task.Delay(100);
                     } while (timeout>0);
                 }
-                var resalt = await webView.ExecuteScriptAsync(
+                var result = await webView.ExecuteScriptAsync(
                     "document.getElementById('" + id + "')" + attr);
-                return Unescape(resalt);
+                return Unescape(result);
             }
             catch (Exception)
             {
@@ -428,13 +428,13 @@ namespace solvetra
         }
 
 
-        private async Task<string> _getElementByClass(string id, int index, string attr = "")
+        private async Task<string> _getElementByClass(string className, int index, string attr = "")
         {
             try
             {
-                var resalt = await webView.ExecuteScriptAsync(
-                    $"document.getElementsByClassName('{id}')[{index}]{attr}");
-                return Unescape(resalt);
+                var result = await webView.ExecuteScriptAsync(
+                    $"document.getElementsByClassName('{className}')[{index}]{attr}");
+                return Unescape(result);
             }
             catch (Exception)
             {
@@ -470,7 +470,7 @@ namespace solvetra
 
         protected void SaveFileLog(string logMessage, bool force = false)
         {
-            LogWriter w = new LogWriter(logMessage);
+            new LogWriter(logMessage);
         }
 
         protected override void ThreadAbortFunction(int exitCode, string outData)
@@ -522,7 +522,7 @@ namespace solvetra
             }
         }
 
-        private async Task<bool> RunCalvitroMethod()
+        private async Task<bool> SendScriptureFormData()
         {
             bool result = false;
             Alert2.Show(webView2, "Poczekaj, trwa wypełnianie pisma");
@@ -557,17 +557,17 @@ namespace solvetra
                 } while (!(id!=null && responseDepartmentUri!=null && responseDepartmentUri==_paramsParser.departmentUri));
 
                 sendData = sendData.Replace("[Id]", (string)department["id"]);
-                sendData = sendData.Replace("[NazwaInstytucji]", T(id));
+                sendData = sendData.Replace("[NazwaInstytucji]", EscapeJson(id));
                 sendData = sendData.Replace("[KodPocztowy]",
-                    T((string)department["ss11"]));
-                sendData = sendData.Replace("[Poczta]", T((string)department["ss12"]));
-                sendData = sendData.Replace("[Miejscowosc]", T((string)department["ss0"]));
-                sendData = sendData.Replace("[Ulica]", T((string)department["ss8"]));
-                sendData = sendData.Replace("[Budynek]", T((string)department["ss9"]));
-                sendData = sendData.Replace("[Lokal]", T((string)department["ss10"]));
-                sendData = sendData.Replace("[Wojewodztwo]", T((string)department["ss1"]));
-                sendData = sendData.Replace("[Powiat]", T((string)department["ss2"]));
-                sendData = sendData.Replace("[Gmina]", T((string)department["ss4"]));
+                    EscapeJson((string)department["ss11"]));
+                sendData = sendData.Replace("[Poczta]", EscapeJson((string)department["ss12"]));
+                sendData = sendData.Replace("[Miejscowosc]", EscapeJson((string)department["ss0"]));
+                sendData = sendData.Replace("[Ulica]", EscapeJson((string)department["ss8"]));
+                sendData = sendData.Replace("[Budynek]", EscapeJson((string)department["ss9"]));
+                sendData = sendData.Replace("[Lokal]", EscapeJson((string)department["ss10"]));
+                sendData = sendData.Replace("[Wojewodztwo]", EscapeJson((string)department["ss1"]));
+                sendData = sendData.Replace("[Powiat]", EscapeJson((string)department["ss2"]));
+                sendData = sendData.Replace("[Gmina]", EscapeJson((string)department["ss4"]));
                 sendData = sendData.Replace("[Kraj]", "");
             }
             catch (Exception ex)
@@ -576,8 +576,8 @@ namespace solvetra
                                      _paramsParser.departmentName + ". Prosimy zgłosić ten błąd w firmie e-file (" + s + ").", true);
             }
 
-            var attachementsToScripture = "";
-            var attachements = "";
+            var attachmentsToScripture = "";
+            var attachments = "";
             
             string[] fileArray = null;
             if (Directory.Exists(_paramsParser.attachmentsPath))
@@ -613,20 +613,20 @@ namespace solvetra
                         "https://moj.gov.pl/nforms/api/PismoOgolneDoPodmiotuPublicznego/4.0.32/attachments/file/ZalacznikiDoPismaPlik_id_" +
                         currentAttachmentNumber, webView2, new[] { "NF_WID: " + nfWid });
                     var filePath = fileArray[currentAttachmentNumber];
-                    if (attachementsToScripture != "")
+                    if (attachmentsToScripture != "")
                     {
-                        attachementsToScripture += ", ";
-                        attachements += ", ";
+                        attachmentsToScripture += ", ";
+                        attachments += ", ";
                     }
 
                     int index = currentAttachmentNumber;
                     FileInfo info = new FileInfo(filePath);
                     long size = info.Length;
                     string name = info.Name;
-                    attachementsToScripture += "{\"ZalacznikiDoPismaPlik_id_" + index +
+                    attachmentsToScripture += "{\"ZalacznikiDoPismaPlik_id_" + index +
                                                "\":\"" + name +
                                                "\",\"ZalacznikiDoPismaOpis_id_" + index + "\":\"\"}";
-                    attachements += "{\"rodzajZalacznika\":\"rodzajZalacznika\",\"format\":\"format\",\"kodowanie\":\"URI\",\"nazwaPliku\":\"" +
+                    attachments += "{\"rodzajZalacznika\":\"rodzajZalacznika\",\"format\":\"format\",\"kodowanie\":\"URI\",\"nazwaPliku\":\"" +
                                     name +
                                     "\",\"DaneZalacznika\":\"/nforms/api/PismoOgolneDoPodmiotuPublicznego/4.0.32/attachments/file/ZalacznikiDoPismaPlik_id_" +
                                     index +
@@ -643,12 +643,12 @@ namespace solvetra
                 }
             }
 
-            sendData = sendData.Replace("[ZalacznikiDoPisma]", attachementsToScripture);
-            sendData = sendData.Replace("[Zalaczniki]", attachements);
-            sendData = sendData.Replace("[TytulPisma]", T(_paramsParser.sgnatureTitle));
-            sendData = sendData.Replace("[TrescPisma]", T(_paramsParser.sgnatureDescription));
+            sendData = sendData.Replace("[ZalacznikiDoPisma]", attachmentsToScripture);
+            sendData = sendData.Replace("[Zalaczniki]", attachments);
+            sendData = sendData.Replace("[TytulPisma]", EscapeJson(_paramsParser.signatureTitle));
+            sendData = sendData.Replace("[TrescPisma]", EscapeJson(_paramsParser.signatureDescription));
             sendData = sendData.Replace("[RodzajPisma]", _paramsParser.signatureKind);
-            sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]", T(_paramsParser.signatureKindOther));
+            sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]", EscapeJson(_paramsParser.signatureKindOther));
 
             var formDataSend = await generalFunctionsObj.readRequest(
                 "https://moj.gov.pl/nforms/api/PismoOgolneDoPodmiotuPublicznego/4.0.32/form-data",
@@ -665,7 +665,7 @@ namespace solvetra
             return result;
         }
 
-        private string T(string s)
+        private string EscapeJson(string s)
         {
             if (s != null)
             {

@@ -13,7 +13,7 @@ namespace telviRio
     {
         #region system menu
         private const int WM_SYSCOMMAND = 0x112;
-        private int SYSMENU_ABOUT_ID = 0x1;
+        private int SYSMENU_SHOW_BROWSER_ID = 0x1;
         private const int MF_STRING = 0x0;
         private const int MF_SEPARATOR = 0x800;
 
@@ -36,14 +36,14 @@ namespace telviRio
             base.OnHandleCreated(e);
             System.IntPtr systemMenu = GetSystemMenu(this.Handle, false);
             AppendMenu(systemMenu, MF_SEPARATOR, 0, string.Empty);       // Add a separator
-            AppendMenu(systemMenu, MF_STRING, SYSMENU_ABOUT_ID, "&Pokaż przeglądarkę");
+            AppendMenu(systemMenu, MF_STRING, SYSMENU_SHOW_BROWSER_ID, "&Pokaż przeglądarkę");
         }
 
 
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);
-            if ((m.Msg == WM_SYSCOMMAND) && ((int)m.WParam == SYSMENU_ABOUT_ID))
+            if ((m.Msg == WM_SYSCOMMAND) && ((int)m.WParam == SYSMENU_SHOW_BROWSER_ID))
             {
                 ShowBrowser(true);
             }
@@ -54,7 +54,7 @@ namespace telviRio
 
         public bool isEnd = false;
         public string labelTopText = null;
-        protected ProgressBar progressBar1;
+        protected ProgressBar progressBar;
         protected Label labelTop;
         public string logFilePath = null;
         public bool isShown = false;
@@ -89,14 +89,14 @@ namespace telviRio
 
         protected virtual void InitializeComponent()
         {
-            progressBar1 = new ProgressBar()
+            progressBar = new ProgressBar()
             {
                 Size = new Size(526, 88),
                 TabIndex = 1,
                 Dock = DockStyle.Fill,
                 UseWaitCursor = true
             };
-            Controls.Add(progressBar1);
+            Controls.Add(progressBar);
             labelTop = new Label()
             {
                 Size = new Size(526, 30),
@@ -111,8 +111,8 @@ namespace telviRio
             }
 
             Icon = solvetra.Resource1.solvetra;
-            FormClosed += BrowserScratch_FormClosed;
-            KeyDown += BrowserScratch_KeyDown;
+            FormClosed += ProgressForm_FormClosed;
+            KeyDown += ProgressForm_KeyDown;
             AutoScaleDimensions = new SizeF(6F, 13F);
             AutoScaleMode = AutoScaleMode.Font;
             MaximizeBox = false;
@@ -126,7 +126,7 @@ namespace telviRio
 
 
 
-        protected virtual void BrowserScratch_FormClosed(object sender, FormClosedEventArgs e)
+        protected virtual void ProgressForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             if (isEnd)
             {
@@ -150,7 +150,7 @@ namespace telviRio
             {
                 return;
             }
-            var repetiton = false;
+            var repetition = false;
             do
             {
                 try
@@ -163,7 +163,7 @@ namespace telviRio
                         streamWriter.Close();
                     }
 
-                    repetiton = true;
+                    repetition = true;
                 }
 
                 catch (Exception)
@@ -171,7 +171,7 @@ namespace telviRio
                     Thread.Sleep(100);
                 }
 
-            } while (repetiton == false);
+            } while (repetition == false);
 
         }
 
@@ -192,17 +192,17 @@ namespace telviRio
                 _actualProgress = value;
                 SaveFileLog("progress: " + value, false);
 
-                if (progressBar1 != null)
+                if (progressBar != null)
                 {
-                    if (progressBar1.InvokeRequired)
+                    if (progressBar.InvokeRequired)
                     {
                         _progressBarValue = value;
-                        progressBar1.Invoke((System.Delegate)new System.Action(ProgressInvoke));
+                        progressBar.Invoke(new Action(ProgressInvoke));
 
                     }
                     else
                     {
-                        progressBar1.Value = value;
+                        progressBar.Value = value;
                     }
 
                 }
@@ -215,12 +215,12 @@ namespace telviRio
 
         private void ProgressInvoke()
         {
-            progressBar1.Value = _progressBarValue;
+            progressBar.Value = _progressBarValue;
         }
 
-        protected void BrowserScratch_KeyDown(object sender, KeyEventArgs e)
+        protected void ProgressForm_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Control && e.KeyValue == 89)
+            if (e.Control && e.KeyCode == Keys.Y)
             {
                 ShowBrowser(true);
             }

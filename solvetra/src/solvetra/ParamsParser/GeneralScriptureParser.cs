@@ -4,8 +4,8 @@ namespace solvetra.ParamsParser
     {
         public string departmentName { get; protected set; } = "";
         public string departmentUri { get; protected set; } = "";
-        public string sgnatureTitle { get; protected set; } = "";
-        public string sgnatureDescription { get; protected set; } = "";
+        public string signatureTitle { get; protected set; } = "";
+        public string signatureDescription { get; protected set; } = "";
         public string signatureKind { get; protected set; } = "";
         public string signatureKindOther { get; protected set; } = "";
         public string attachmentsPath { get; protected set; } = "";
@@ -28,12 +28,12 @@ namespace solvetra.ParamsParser
 
                 if (args[6] != "")
                 {
-                    sgnatureTitle = fromBase64(args[6]);
+                    signatureTitle = fromBase64(args[6]);
                 }
 
                 if (args[7] != "")
                 {
-                    sgnatureDescription = fromBase64(args[7]);
+                    signatureDescription = fromBase64(args[7]);
                 }
 
                 if (args[8] != "")

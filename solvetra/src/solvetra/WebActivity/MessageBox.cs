@@ -71,17 +71,17 @@ namespace solvetra.WebActivity
         }
         
         
-        public string SelectFromList<T>(List<T> items, string displayMember, string valueMember, string title = "Wybierz opcję", string descirption = "", int descriptionHeight = 30, int windowWidth = 460, bool required = false)
+        public string SelectFromList<T>(List<T> items, string displayMember, string valueMember, string title = "Wybierz opcję", string description = "", int descriptionHeight = 30, int windowWidth = 460, bool required = false)
         {
             Form mBox = new Form();
             mBox.Text = title;
             int componentWindowMargin = 40;
             
-            if (!string.IsNullOrEmpty(descirption))
+            if (!string.IsNullOrEmpty(description))
             {
                 Label errorLabel = new Label()
                 {
-                    Text = descirption,
+                    Text = description,
                     Location = new System.Drawing.Point(10, 10),
                     Size = new System.Drawing.Size(windowWidth - componentWindowMargin, descriptionHeight),
                     AutoSize = true

@@ -38,15 +38,13 @@ namespace solvetra.BrowserDetect.BrowsersDownload
         protected string downloadedFileFullPath()
         {
             string currentDir = getBrowserDownloadDirectoryFullPath();
-            char backSlash = Path.DirectorySeparatorChar;
-            string fileFullPath = $"{currentDir}{backSlash}{this.browserFileName}";
-            return fileFullPath;
+            char directorySeparator = Path.DirectorySeparatorChar;
+            return $"{currentDir}{directorySeparator}{this.browserFileName}";
         }
 
         protected string getBrowserDownloadDirectoryFullPath()
         {
-            string currentDir = Directory.GetCurrentDirectory();
-            return currentDir;
+            return Directory.GetCurrentDirectory();
         }
 
         protected abstract bool getChrome();

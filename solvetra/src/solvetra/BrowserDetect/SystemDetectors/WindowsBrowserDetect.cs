@@ -92,8 +92,7 @@ namespace solvetra.BrowserDetect.SystemDetectors
             if (browserName != "")
             {
                 string fullPathSubregistryPath = $"{internetClientsStartMenuPath}\\{browserName}\\shell\\open\\command";
-                var fullPath = Registry.LocalMachine.OpenSubKey(fullPathSubregistryPath).GetValue(null).ToString().Trim('"');
-                return fullPath;
+                return Registry.LocalMachine.OpenSubKey(fullPathSubregistryPath).GetValue(null).ToString().Trim('"');
             }
             else
             {

@@ -27,13 +27,13 @@ namespace solvetra.classes.AppClasses
         private const int _initHeight = 120;
         protected String sourceUrl;
 
-        public WebviewProgressForm(int _progressTimeOut = 80000)
+        public WebviewProgressForm(int progressTimeOut = 80000)
         {
 
             logWriter = new LogWriter("Logger start", false);
             timerTimeout = new Timer();
             generalFunctions2 = new GeneralFunctions2();
-            this._progressTimeOut = _progressTimeOut;
+            _progressTimeOut = progressTimeOut;
 
             FormClosing += WebviewProgressForm_FormClosing;
         }
@@ -94,7 +94,7 @@ namespace solvetra.classes.AppClasses
         }
 
 
-        private async void TimerTimeout(object sender, EventArgs e)
+        private void TimerTimeout(object sender, EventArgs e)
         {
             ThreadAbortFunction("Nie udało się podpisać - zbyt długi czas oczekiwania", true);
         }
@@ -109,7 +109,7 @@ namespace solvetra.classes.AppClasses
         {
             timerTimeout.Stop();
             base.ShowBrowser(manualShow);
-            progressBar1.Visible = false;
+            progressBar.Visible = false;
             MaximizeBox = true;
             LoadWindowSettings();
             TopMost = false;
@@ -120,7 +120,7 @@ namespace solvetra.classes.AppClasses
             if (base.HideBrowser())
             {
                 timerTimeout.Start();
-                progressBar1.Visible = true;
+                progressBar.Visible = true;
                 MaximizeBox = false;
                 TopMost = true;
                 WindowState = FormWindowState.Normal;

@@ -400,7 +400,6 @@ namespace solvetra.classes.WelteTix
             do
             {
                 await Task.Delay(250);
-                var checkJS = await webView.ExecuteScriptAsync(@"calviTro.checkDynamicContentBySelector(" + JsString(selector) + ");");
                 isCorrectlyInserted = await webView.ExecuteScriptAsync(@"calviTro.checkDynamicContentBySelector(" + JsString(selector) + ");") == "true";
                 attempts += 1;
             } while (!(isCorrectlyInserted == true || (insertAttempts != 0 && attempts >= insertAttempts)));
@@ -438,16 +437,16 @@ namespace solvetra.classes.WelteTix
                 {
                     if (_webviewProgressForm != null)
                     {
-                        var checkProgressBar = await CheckForErrors();
+                        var hasErrors = await CheckForErrors();
                         if (await CheckForErrors())
                         {
                             await AddErrorMessage("Wystąpił błąd walidacji danych na formularzu. Proszę poprawić dane ręcznie. " +
                                 "Po wprowadzeniu poprawnych danych program samodzielnie wznowi swoje działanie. " +
                                 "Proszę nie klikać przycisku \"Następny krok\".");
                             _webviewProgressForm.ShowBrowser();
-                            while (checkProgressBar)
+                            while (hasErrors)
                             {
-                                checkProgressBar = await CheckForErrors();
+                                hasErrors = await CheckForErrors();
                                 await Task.Delay(1000);
                             }
                             _webviewProgressForm.HideBrowser();
@@ -544,7 +543,7 @@ namespace solvetra.classes.WelteTix
             return result == value;
         }
 
-        internal async Task<bool> SetValueInFieldsetChecboxByLabels(string fieldset, string attribute, System.Collections.Generic.List<string> fieldsetCheckBoxes, bool isEform = false)
+        internal async Task<bool> SetValueInFieldsetCheckboxByLabels(string fieldset, string attribute, System.Collections.Generic.List<string> fieldsetCheckBoxes, bool isEform = false)
         {
             var success = false;
             var labelArray = fieldsetCheckBoxes.ToArray();
@@ -616,9 +615,9 @@ namespace solvetra.classes.WelteTix
                     return JSON.stringify(result);
                 })();
             ";
-            var checkProgressBar = await webView.ExecuteScriptAsync(script);
-            checkProgressBar = checkProgressBar.Trim('"').Replace("\\\"", "\"");
-            var errorCheckResult = JsonConvert.DeserializeObject<projects.eTaxOffice.ErrorCheckResult>(checkProgressBar);
+            var errorCheckJson = await webView.ExecuteScriptAsync(script);
+            errorCheckJson = errorCheckJson.Trim('"').Replace("\\\"", "\"");
+            var errorCheckResult = JsonConvert.DeserializeObject<projects.eTaxOffice.ErrorCheckResult>(errorCheckJson);
             var clientSideError = await webView.ExecuteScriptAsync("calviTro.hasErrors()");
             return errorCheckResult.AlertMessages.Any() || clientSideError=="true";
         }
@@ -675,7 +674,6 @@ namespace solvetra.classes.WelteTix
         {
             var escapedSelector = selector.Replace("/", "\\/");
             selector = selector.Replace("/", "\\\\/");
-            var script = $"calviTro.setValueInInputBySelector({JsString(escapedSelector)}, {JsString(value)});";
             if (!await WaitForElementBySelector(escapedSelector, tryLimit: 100))
                 return false;
                  

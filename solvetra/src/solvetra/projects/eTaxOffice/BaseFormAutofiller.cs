@@ -337,7 +337,7 @@ namespace solvetra.projects.eTaxOffice
                 case (FieldType.TextArea):
                     return await _webViewTools.SetValueInTextarea(field.FieldName, value, field.Attribute, isEForm, field.UpperCaseValue);
                 case (FieldType.FieldsetCheckBox):
-                    return await _webViewTools.SetValueInFieldsetChecboxByLabels(field.FieldName, field.Attribute, field.FieldsetCheckBoxes, isEForm);
+                    return await _webViewTools.SetValueInFieldsetCheckboxByLabels(field.FieldName, field.Attribute, field.FieldsetCheckBoxes, isEForm);
                 case (FieldType.InputBySelector):
                     return await _webViewTools.SetInputBySelector(field.FieldName, field.Value, field.WaitForSelectorReload, field.PressEnter, field.TriggerEvent);
                 case (FieldType.Input):

@@ -35,7 +35,7 @@ namespace solvetra.projects.eTaxOffice
             if (await CheckECorrespondence())
             {
                 _token = sessionInfo.AccessToken;
-                await AddListenerForECorrespondende();
+                await AddListenerForECorrespondence();
                 ShowBrowser(false);
             }
         }
@@ -70,7 +70,7 @@ namespace solvetra.projects.eTaxOffice
                 OnSendECorespondenceButtonClicked();
         }
 
-        protected override async void BrowserScratch_FormClosed(object sender, FormClosedEventArgs e)
+        protected override async void ProgressForm_FormClosed(object sender, FormClosedEventArgs e)
         {
             if (isEnd && getUpo && !string.IsNullOrEmpty(this._token))
             {
@@ -107,7 +107,7 @@ namespace solvetra.projects.eTaxOffice
             return await webView.ExecuteScriptAsync(code) == "true";
         }
 
-        async Task AddListenerForECorrespondende()
+        async Task AddListenerForECorrespondence()
         {
             if (await webViewTools.WaitForDynamicDiv("data-testid", "notifications-agreement__send-button", 0))
             {

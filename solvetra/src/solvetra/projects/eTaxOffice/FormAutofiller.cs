@@ -145,7 +145,7 @@ namespace solvetra.projects.eTaxOffice
             return result;
         }
 
-        protected override async void BrowserScratch_FormClosed(object? sender, FormClosedEventArgs e)
+        protected override async void ProgressForm_FormClosed(object? sender, FormClosedEventArgs e)
         {
             if (isEnd && getUpo && !string.IsNullOrEmpty(_token))
             {
@@ -261,7 +261,7 @@ namespace solvetra.projects.eTaxOffice
             var result = await CheckECorrespondence();
             if (result)
             {
-                await AddListenerForECorrespondende();
+                await AddListenerForECorrespondence();
                 ShowBrowser(false);
             }
         }
@@ -457,7 +457,7 @@ namespace solvetra.projects.eTaxOffice
             isEnd = true;
         }
 
-        private async Task AddListenerForECorrespondende()
+        private async Task AddListenerForECorrespondence()
         {
             var result = await webViewTools.WaitForDynamicDiv("data-testid", "notifications-agreement__send-button", 0);
             if (result)
@@ -544,11 +544,11 @@ namespace solvetra.projects.eTaxOffice
                 case (FieldType.FieldsetCheckBox):
                     if (formStep.IsEForm == true)
                     {
-                        return await _webViewTools.SetValueInFieldsetChecboxByLabels(field.FieldName, field.Attribute, field.FieldsetCheckBoxes, true);
+                        return await _webViewTools.SetValueInFieldsetCheckboxByLabels(field.FieldName, field.Attribute, field.FieldsetCheckBoxes, true);
                     }
                     else
                     {
-                        return await _webViewTools.SetValueInFieldsetChecboxByLabels(field.FieldName, field.Attribute, field.FieldsetCheckBoxes);
+                        return await _webViewTools.SetValueInFieldsetCheckboxByLabels(field.FieldName, field.Attribute, field.FieldsetCheckBoxes);
                     }
 
                 case (FieldType.InputBySelector):
@@ -648,9 +648,9 @@ namespace solvetra.projects.eTaxOffice
                             }
                             """))?.FirstOrDefault(item =>
                             {
-                                var sudmitDate = (DateTime)item["submitDate"];
-                                return sudmitDate >= _startDate
-                                    && sudmitDate <= _startDate.AddMinutes(30)
+                                var submitDate = (DateTime)item["submitDate"];
+                                return submitDate >= _startDate
+                                    && submitDate <= _startDate.AddMinutes(30)
                                     && item["statusMessage"].ToString().Contains("Document_Status_DocumentReceived")
                                     && item["externalDocumentId"] != null
                                     && !string.IsNullOrEmpty(item["externalDocumentId"].ToString());
