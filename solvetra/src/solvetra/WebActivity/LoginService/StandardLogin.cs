@@ -35,10 +35,10 @@ namespace solvetra.WebActivity.LoginService
         private readonly System.Windows.Forms.Timer _activityCheckTimer;
         private long _lastCheckUrlMilliSeconds;
         
-        public StandardLogin(WebviewProgressForm webviewProgressForm2, IParser ParamsParser, string loginPrefix = null)
+        public StandardLogin(WebviewProgressForm webviewProgressForm, IParser ParamsParser, string loginPrefix = null)
         {
             _loginPrefix = loginPrefix;
-            _webviewProgressForm = webviewProgressForm2;
+            _webviewProgressForm = webviewProgressForm;
             _parser = ParamsParser;
             _mObywatelAuth = !string.IsNullOrEmpty(_parser.epuapLogin) && !string.IsNullOrEmpty(_parser.epuapPass);
             _webViewTools = new WebViewTools(_webviewProgressForm.webView2);
@@ -159,7 +159,7 @@ namespace solvetra.WebActivity.LoginService
             {
                 _webviewProgressForm.Progress(10,"Rozpoczęcie logowania");
 
-                await System.Threading.Tasks.Task.Delay(500);
+                await Task.Delay(500);
                 if (await _webViewTools.ElementExist(".cookie-consent-modal"))
                 {
                     await _webviewProgressForm.webView.ExecuteScriptAsync("document.querySelector('.cookie-consent-modal .eds-button-third').click();");
@@ -289,8 +289,7 @@ namespace solvetra.WebActivity.LoginService
         {
             if (_webviewProgressForm.webView != null)
             {
-                var script = EmbeddedResourceReader.ReadEmbeddedResource("solvetra.classes.WebActivity.Login.LoginScripts.js");
-                await _webviewProgressForm.webView.ExecuteScriptAsync(script);    
+                await _webviewProgressForm.webView.ExecuteScriptAsync(EmbeddedResourceReader.ReadEmbeddedResource("solvetra.classes.WebActivity.Login.LoginScripts.js"));
             }
         }
     }

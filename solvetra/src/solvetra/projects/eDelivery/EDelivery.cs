@@ -138,8 +138,7 @@ namespace solvetra.projects.eDelivery
         {
             if(webView != null)
             {
-                var e = EmbeddedResourceReader.ReadEmbeddedResource("solvetra.projects.eTaxOffice.ETaxScripts.js");
-                await webView.ExecuteScriptAsync(e);
+                await webView.ExecuteScriptAsync(EmbeddedResourceReader.ReadEmbeddedResource("solvetra.projects.eTaxOffice.ETaxScripts.js"));
             }
         }
         private async void HandleAndHideWarningInfo()
@@ -152,8 +151,7 @@ namespace solvetra.projects.eDelivery
                     if (await webViewTools.WaitForDynamicDiv("class", "warning-modal set-focus ng-tns-c18-3 ng-trigger ng-trigger-flyInOut ng-star-inserted", 1))
                     {
                         
-                        string script = "document.body.click();";
-                        await webView.ExecuteScriptAsync(script);
+                        await webView.ExecuteScriptAsync("document.body.click();");
                         
                         _isWarningHandled = true;
                                           
@@ -190,7 +188,6 @@ namespace solvetra.projects.eDelivery
                 return;
             }
 
-            var jsArg = JsonConvert.SerializeObject(filePathsContent);
             foreach (var file in filePathsContent)
             {
                 Progress(90, $"Dodawanie pliku - {file.Name}");
@@ -200,8 +197,7 @@ namespace solvetra.projects.eDelivery
 
         private async Task<List<UploadedFileInfo>> CheckUploadedFiles()
         {
-            string script = "calviTro.checkUploadedFiles();";
-            var raw = await webView.ExecuteScriptAsync(script);
+            var raw = await webView.ExecuteScriptAsync("calviTro.checkUploadedFiles();");
             List<UploadedFileInfo> uploadedFiles = new List<UploadedFileInfo>();
             raw = Regex.Unescape(raw.Trim('"'));
             if (raw != null && raw != "null")
@@ -279,10 +275,10 @@ namespace solvetra.projects.eDelivery
                 {
                     var responseData = JsonConvert.DeserializeObject<EDeliveryAddressList>(await reader.ReadToEndAsync());
 
-                    EDeliveryAddressData addPISCO = new EDeliveryAddressData();
-                    addPISCO.EDADescription = "";
-                    addPISCO.eDeliveryAddress = "";
-                    responseData.eDeliveryAddressData.Add(addPISCO);
+                    EDeliveryAddressData emptyAddress = new EDeliveryAddressData();
+                    emptyAddress.EDADescription = "";
+                    emptyAddress.eDeliveryAddress = "";
+                    responseData.eDeliveryAddressData.Add(emptyAddress);
 
                     var eDeliveryAddressData =
                       responseData.eDeliveryAddressData.Where(x => x.eDeliveryAddress != null)
@@ -408,10 +404,8 @@ namespace solvetra.projects.eDelivery
 
         }
 
-        private async void WebResourceRequestedHandler(object sender, CoreWebView2WebResourceRequestedEventArgs e)
+        private void WebResourceRequestedHandler(object sender, CoreWebView2WebResourceRequestedEventArgs e)
         {
-            var request = e.Request;
-
         }
     }
     public class MessageData

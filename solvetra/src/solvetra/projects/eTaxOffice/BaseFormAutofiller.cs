@@ -219,9 +219,9 @@ namespace solvetra.projects.eTaxOffice
 
         private void ShowProgress(int fieldNumber, double totalFields)
         {
-            var pr = (int)Math.Round((fieldNumber / totalFields) * 100);
+            var percent = (int)Math.Round((fieldNumber / totalFields) * 100);
 
-            if (pr >= 100)
+            if (percent >= 100)
             {
                 this.Progress(
                     100,
@@ -231,8 +231,8 @@ namespace solvetra.projects.eTaxOffice
             else
             {
                 this.Progress(
-                    pr,
-                    $"Wprowadzam dane: {pr}%"
+                    percent,
+                    $"Wprowadzam dane: {percent}%"
                 );
             }
         }
@@ -316,35 +316,35 @@ namespace solvetra.projects.eTaxOffice
 
             switch (field.Type)
             {
-                case (FieldType.Text):
+                case FieldType.Text:
                     return isEForm
                         ? await _webViewTools.SetValueInDynamicInputEForm(field.FieldName, value)
                         : await _webViewTools.SetValueInDynamicInput(field.FieldName, value);
-                case (FieldType.Date):
+                case FieldType.Date:
                     return isEForm
                         ? await _webViewTools.SetDateValueEForm(field.FieldName, value, field.Attribute)
                         : await _webViewTools.SetDateValue(field.FieldName, value, field.Attribute);
-                case (FieldType.Radio):
+                case FieldType.Radio:
                     return isEForm
                         ? await _webViewTools.ClickOnRadioButtonEForm(field.Attribute, field.FieldName)
                         : await _webViewTools.ClickOnRadioButton(field.Attribute, field.FieldName);
-                case (FieldType.ListBox):
+                case FieldType.ListBox:
                     return isEForm
                         ? await _webViewTools.SetValueInDynamicInputListBoxEForm(field.FieldName, value)
                         : await _webViewTools.SetValueInDynamicInputListBox(field.FieldName, value);
-                case (FieldType.Pit11EDeclarationYearButton):
+                case FieldType.Pit11EDeclarationYearButton:
                     return !isEForm && await _webViewTools.Pit11EDeclarationYearButton(value);
-                case (FieldType.TextArea):
+                case FieldType.TextArea:
                     return await _webViewTools.SetValueInTextarea(field.FieldName, value, field.Attribute, isEForm, field.UpperCaseValue);
-                case (FieldType.FieldsetCheckBox):
+                case FieldType.FieldsetCheckBox:
                     return await _webViewTools.SetValueInFieldsetCheckboxByLabels(field.FieldName, field.Attribute, field.FieldsetCheckBoxes, isEForm);
-                case (FieldType.InputBySelector):
+                case FieldType.InputBySelector:
                     return await _webViewTools.SetInputBySelector(field.FieldName, field.Value, field.WaitForSelectorReload, field.PressEnter, field.TriggerEvent);
-                case (FieldType.Input):
+                case FieldType.Input:
                     return await _webViewTools.SetValueInInput(field.FieldName, field.Attribute, value, isEForm);
-                case (FieldType.Select):
+                case FieldType.Select:
                     return await _webViewTools.SetSelectOption($"[{field.Attribute}=\"{field.FieldName}\"]", value);
-                case (FieldType.PkdInput):
+                case FieldType.PkdInput:
                     return await _webViewTools.SetPkdInput(value);
                 default:
                     return false;
@@ -395,8 +395,7 @@ namespace solvetra.projects.eTaxOffice
         {
             if (webView != null)
             {
-                string script = EmbeddedResourceReader.ReadEmbeddedResource("solvetra.projects.eTaxOffice.ETaxScripts.js");
-                await webView.ExecuteScriptAsync(script);
+                await webView.ExecuteScriptAsync(EmbeddedResourceReader.ReadEmbeddedResource("solvetra.projects.eTaxOffice.ETaxScripts.js"));
             }
         }
     }

@@ -67,7 +67,7 @@ namespace solvetra.projects.eTaxOffice
             if (message == "sendButtonClicked")
                 OnSendButtonClicked();
             if (message == "sendECorespondenceButtonClicked")
-                OnSendECorespondenceButtonClicked();
+                OnSendECorrespondenceButtonClicked();
         }
 
         protected override async void ProgressForm_FormClosed(object sender, FormClosedEventArgs e)
@@ -132,7 +132,7 @@ namespace solvetra.projects.eTaxOffice
             }
         }
 
-        async void OnSendECorespondenceButtonClicked()
+        async void OnSendECorrespondenceButtonClicked()
         {
             var upo = await GetUPOAsync(this._token, false);
             if (!upo.Contains("Wystąpił błąd:"))

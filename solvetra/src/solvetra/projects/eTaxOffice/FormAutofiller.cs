@@ -83,19 +83,19 @@ namespace solvetra.projects.eTaxOffice
 
         private async void WebView_WebMessageReceived(object sender, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)
         {
-            String m = e.TryGetWebMessageAsString();
+            String message = e.TryGetWebMessageAsString();
 
-            if (m == "sendButtonClicked")
+            if (message == "sendButtonClicked")
             {
                 OnSendButtonClicked();
             }
-            if (m == "sendECorespondenceButtonClicked")
+            if (message == "sendECorespondenceButtonClicked")
             {
-                OnSendECorespondenceButtonClicked();
+                OnSendECorrespondenceButtonClicked();
             }
         }
 
-        private async void OnSendECorespondenceButtonClicked()
+        private async void OnSendECorrespondenceButtonClicked()
         {
             String upoModel = await GetUPOAsync(_token, false);
 
@@ -231,8 +231,7 @@ namespace solvetra.projects.eTaxOffice
                 {
                     await InitializeFirstStepAsync(sessionInfo);
                 }
-                var hasRepeated = false;
-                hasRepeated = (await ProcessFormStepAsync(formStep, totalSteps, totalFields, hasRepeated)).hasRepeated;
+                await ProcessFormStepAsync(formStep, totalSteps, totalFields, false);
 
                 if (formStep.MessageOnTop is not null)
                     await webViewTools.AddTopMessageOnPage(formStep.MessageOnTop);
@@ -304,9 +303,9 @@ namespace solvetra.projects.eTaxOffice
 
         private void ShowProgress(int fieldNumber, double totalFields)
         {
-            var pr = (int)Math.Round((fieldNumber / totalFields) * 100);
+            var percent = (int)Math.Round((fieldNumber / totalFields) * 100);
 
-            if (pr >= 100)
+            if (percent >= 100)
             {
                 this.Progress(
                     100,
@@ -316,8 +315,8 @@ namespace solvetra.projects.eTaxOffice
             else
             {
                 this.Progress(
-                    pr,
-                    $"Wprowadzam dane: {pr}%"
+                    percent,
+                    $"Wprowadzam dane: {percent}%"
                 );
             }
         }
@@ -482,7 +481,7 @@ namespace solvetra.projects.eTaxOffice
         {
             switch (field.Type)
             {
-                case (FieldType.Text):
+                case FieldType.Text:
                     if (formStep.IsEForm == true)
                     {
                         return await _webViewTools.SetValueInDynamicInputEForm(field.FieldName, field.Value.ToUpper());
@@ -491,7 +490,7 @@ namespace solvetra.projects.eTaxOffice
                     {
                         return await _webViewTools.SetValueInDynamicInput(field.FieldName, field.Value.ToUpper());
                     }
-                case (FieldType.Date):
+                case FieldType.Date:
                     if (formStep.IsEForm == true)
                     {
                         return await _webViewTools.SetDateValueEForm(field.FieldName, field.Value.ToUpper(), field.Attribute);
@@ -501,7 +500,7 @@ namespace solvetra.projects.eTaxOffice
                         return await _webViewTools.SetDateValue(field.FieldName, field.Value.ToUpper(), field.Attribute);
                     }
 
-                case (FieldType.Radio):
+                case FieldType.Radio:
                     if (formStep.IsEForm == true)
                     {
                         return await _webViewTools.ClickOnRadioButtonEForm(field.Attribute, field.FieldName);
@@ -511,7 +510,7 @@ namespace solvetra.projects.eTaxOffice
                         return await _webViewTools.ClickOnRadioButton(field.Attribute, field.FieldName);
                     }
 
-                case (FieldType.ListBox):
+                case FieldType.ListBox:
                     if (formStep.IsEForm == true)
                     {
                         return await _webViewTools.SetValueInDynamicInputListBoxEForm(field.FieldName, field.Value.ToUpper());
@@ -521,7 +520,7 @@ namespace solvetra.projects.eTaxOffice
                         return await _webViewTools.SetValueInDynamicInputListBox(field.FieldName, field.Value.ToUpper());
                     }
 
-                case (FieldType.Pit11EDeclarationYearButton):
+                case FieldType.Pit11EDeclarationYearButton:
                     if (formStep.IsEForm != true)
                     {
                         return await _webViewTools.Pit11EDeclarationYearButton(field.Value.ToUpper());
@@ -531,7 +530,7 @@ namespace solvetra.projects.eTaxOffice
                         return false;
                     }
 
-                case (FieldType.TextArea):
+                case FieldType.TextArea:
                     if (formStep.IsEForm == true)
                     {
                         return await _webViewTools.SetValueInTextarea(field.FieldName, field.Value.ToUpper(), field.Attribute, false);
@@ -541,7 +540,7 @@ namespace solvetra.projects.eTaxOffice
                         return await _webViewTools.SetValueInTextarea(field.FieldName, field.Value.ToUpper(), field.Attribute);
                     }
 
-                case (FieldType.FieldsetCheckBox):
+                case FieldType.FieldsetCheckBox:
                     if (formStep.IsEForm == true)
                     {
                         return await _webViewTools.SetValueInFieldsetCheckboxByLabels(field.FieldName, field.Attribute, field.FieldsetCheckBoxes, true);
@@ -551,7 +550,7 @@ namespace solvetra.projects.eTaxOffice
                         return await _webViewTools.SetValueInFieldsetCheckboxByLabels(field.FieldName, field.Attribute, field.FieldsetCheckBoxes);
                     }
 
-                case (FieldType.InputBySelector):
+                case FieldType.InputBySelector:
                     return await webViewTools.SetInputBySelector(field.FieldName, field.Value, field.WaitForSelectorReload, field.PressEnter, field.TriggerEvent);
 
                 default:
@@ -611,8 +610,7 @@ namespace solvetra.projects.eTaxOffice
         {
             if (webView != null)
             {
-                string script = EmbeddedResourceReader.ReadEmbeddedResource("solvetra.projects.eTaxOffice.ETaxScripts.js");
-                await webView.ExecuteScriptAsync(script);
+                await webView.ExecuteScriptAsync(EmbeddedResourceReader.ReadEmbeddedResource("solvetra.projects.eTaxOffice.ETaxScripts.js"));
             }
         }
 
@@ -668,7 +666,7 @@ namespace solvetra.projects.eTaxOffice
                         attempt++;
                     }
                 }
-                EusResponse eusRespone = new()
+                EusResponse eusResponse = new()
                 {
                     upoId = upoStatus.externalDocumentId
                 };
@@ -679,19 +677,19 @@ namespace solvetra.projects.eTaxOffice
                         var upoXml = await SendRequestAsync(HttpMethod.Get, $"https://eurzad.datahub.mf.gov.pl/v1/document/xml/upo?documentId={upoStatus.docId}&type={upoStatus.docType}", token);
                         if (string.IsNullOrEmpty(upoXml))
                         {
-                            eusRespone.message = "Wysłano, ale nie udało się pobrać UPO. Aby pobrać potwierdzenie odbioru przejdź na stronę e-Urzędu Skarbowego.";
+                            eusResponse.message = "Wysłano, ale nie udało się pobrać UPO. Aby pobrać potwierdzenie odbioru przejdź na stronę e-Urzędu Skarbowego.";
                         }
                         else
                         {
-                            eusRespone.upoXml = upoXml;
+                            eusResponse.upoXml = upoXml;
                         }
                     }
                     else
                     {
-                        eusRespone.message = "Wysłano, ale nie udało się pobrać UPO. Aby pobrać potwierdzenie odbioru przejdź na stronę e-Urzędu Skarbowego.";
+                        eusResponse.message = "Wysłano, ale nie udało się pobrać UPO. Aby pobrać potwierdzenie odbioru przejdź na stronę e-Urzędu Skarbowego.";
                     }
                 }
-                result = JsonConvert.SerializeObject(eusRespone);
+                result = JsonConvert.SerializeObject(eusResponse);
             }
             catch (Exception ex)
             {
