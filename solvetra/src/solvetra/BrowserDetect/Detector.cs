@@ -13,9 +13,8 @@ namespace solvetra.BrowserDetect
 
         public Detector()
         {
-            OperatingSystem os = Environment.OSVersion;
-            platformID = os.Platform;
-            new LogWriter($"Platform: {platformID.ToString()}");
+            platformID = Environment.OSVersion.Platform;
+            new LogWriter($"Platform: {platformID}");
         }
 
         protected void detect(bool firstRun = true)

@@ -28,7 +28,6 @@ namespace solvetra.Managers
                 try
                 {
                     var cookies = await webView.CookieManager.GetCookiesAsync("https://www.biznes.gov.pl");
-                    var rawData = await webView.ExecuteScriptAsync("document.cookie;");
                     var hasHjSession = false;
                     foreach (var cookie in cookies)
                     {

@@ -24,14 +24,12 @@ namespace solvetra.Managers
         internal override async Task<SessionModel> GetSessionInfoAsync()
         {
             var session = new SessionModel();
-            var authInfo = string.Empty;
             var authorizationState = string.Empty;
 
             if (webView.Source.Contains(_baseUrl) || webView.Source.Contains("https://urzadskarbowy.gov.pl/?code"))
             {
                 try
                 {
-                    var cookies = await webView.CookieManager.GetCookiesAsync("https://urzadskarbowy.gov.pl");
                     var keys = await webView.ExecuteScriptAsync("Object.keys(sessionStorage).join(',');");
                     if (keys != "null")
                     {

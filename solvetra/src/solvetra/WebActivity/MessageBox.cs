@@ -40,21 +40,21 @@ namespace solvetra.WebActivity
         
             mBox.Controls.Add(comboBox);
         
-            var orderButton = new Button();
-            orderButton.Text = "OK";
-            orderButton.Location = new System.Drawing.Point(10, 70);
-            orderButton.Size = new System.Drawing.Size(260, 30);
-            orderButton.Click += delegate(Object o, EventArgs a)
+            var okButton = new Button();
+            okButton.Text = "OK";
+            okButton.Location = new System.Drawing.Point(10, 70);
+            okButton.Size = new System.Drawing.Size(260, 30);
+            okButton.Click += delegate(Object o, EventArgs a)
             {
                 mBox.DialogResult = DialogResult.OK;
                 mBox.Close();
             };
-            mBox.Controls.Add(orderButton);
+            mBox.Controls.Add(okButton);
             mBox.StartPosition = FormStartPosition.CenterScreen;
             mBox.FormBorderStyle = FormBorderStyle.FixedDialog;
             mBox.MaximizeBox = false;
             mBox.MinimizeBox = false;
-            mBox.AcceptButton = orderButton;
+            mBox.AcceptButton = okButton;
         
             mBox.Shown += delegate (object o, EventArgs args) {
                 SetForegroundWindow(((Form)o).Handle);
@@ -116,14 +116,14 @@ namespace solvetra.WebActivity
             
             mBox.Controls.Add(errorMessageLabel);
             
-            var orderButton = new Button()
+            var okButton = new Button()
             {
                 Text = "OK",
                 Location = new System.Drawing.Point(10, 80+descriptionHeight),
                 Size = new System.Drawing.Size(windowWidth - componentWindowMargin, 30)
             };
 
-            orderButton.Click += delegate(Object o, EventArgs a)
+            okButton.Click += delegate(Object o, EventArgs a)
             {
                 var selectedValue = comboBox.SelectedValue?.ToString();
                 
@@ -141,13 +141,13 @@ namespace solvetra.WebActivity
                 mBox.Close();
             };
 
-            mBox.Controls.Add(orderButton);
+            mBox.Controls.Add(okButton);
 
             mBox.StartPosition = FormStartPosition.CenterScreen;
             mBox.FormBorderStyle = FormBorderStyle.FixedDialog;
             mBox.MaximizeBox = false;
             mBox.MinimizeBox = false;
-            mBox.AcceptButton = orderButton;
+            mBox.AcceptButton = okButton;
 
             mBox.Shown += delegate(object o, EventArgs args)
             {

@@ -78,15 +78,15 @@ namespace solvetra.WebActivity
             var rBox = new GroupBox();
             rBox.Padding = new Padding(10, 0, 10, 10);
             rBox.Dock = DockStyle.Top;
-            foreach (RadioItem i in items)
+            foreach (RadioItem item in items)
             {
                 var radioButton = new RadioButton();
-                radioButton.Text = i.name;
-                radioButton.Tag = i;
+                radioButton.Text = item.name;
+                radioButton.Tag = item;
                 radioButton.Dock = DockStyle.Top;
 
 
-                if (i.id == selectedRadioItemId)
+                if (item.id == selectedRadioItemId)
                 {
                     radioButton.Checked = true;
                 }
@@ -96,21 +96,21 @@ namespace solvetra.WebActivity
                 rBox.Controls.Add(radioButton);
             }
 
-            var orderButton = new Button();
-            orderButton.Text = "OK";
-            orderButton.Dock = DockStyle.Top;
-            orderButton.Width = 50;
+            var okButton = new Button();
+            okButton.Text = "OK";
+            okButton.Dock = DockStyle.Top;
+            okButton.Width = 50;
             var flPanel = new FlowLayoutPanel();
             flPanel.Dock = DockStyle.Top;
             flPanel.Padding = new Padding(0, 10, 0, 0);
             flPanel.Height = 20;
-            orderButton.Size = new System.Drawing.Size(70, 30);
-            orderButton.Click += delegate (Object o, EventArgs a) {
+            okButton.Size = new System.Drawing.Size(70, 30);
+            okButton.Click += delegate (Object o, EventArgs a) {
                 mBox.DialogResult = DialogResult.OK;
                 mBox.Close();
             };
 
-            mBox.Controls.Add(orderButton);
+            mBox.Controls.Add(okButton);
             mBox.Controls.Add(flPanel);
             mBox.Controls.Add(rBox);
             mBox.Controls.Add(radioLabelView);
@@ -119,7 +119,7 @@ namespace solvetra.WebActivity
             mBox.FormBorderStyle = FormBorderStyle.FixedDialog;
             mBox.MaximizeBox = false;
             mBox.MinimizeBox = false;
-            mBox.AcceptButton = orderButton;
+            mBox.AcceptButton = okButton;
 
             mBox.Shown += delegate (object o, EventArgs args) {
                 SetForegroundWindow(((Form)o).Handle);

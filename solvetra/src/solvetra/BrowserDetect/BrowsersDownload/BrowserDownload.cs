@@ -17,7 +17,7 @@ namespace solvetra.BrowserDetect.BrowsersDownload
             }
             catch (Exception)
             {
-                new LogWriter($"Unsupported error while downloading for Chrome");
+                new LogWriter("Unsupported error while downloading for Chrome");
             }
             return false;
         }
@@ -31,7 +31,7 @@ namespace solvetra.BrowserDetect.BrowsersDownload
             {
                 client.DownloadFile(browserDownloadPath, fileFullLocation);
             }
-            new LogWriter($"Browser has been downloaded");
+            new LogWriter("Browser has been downloaded");
             return true;
         }
 

@@ -9,11 +9,11 @@ namespace solvetra.BrowserDetect.BrowsersDownload
         {
             try
             {
-                string url = $"https://dl.google.com/linux/direct/google-chrome-stable_current_amd64.deb";
-                new LogWriter($"Downloading browser: Chrome, Unix");
+                string url = "https://dl.google.com/linux/direct/google-chrome-stable_current_amd64.deb";
+                new LogWriter("Downloading browser: Chrome, Unix");
                 return downloadBrowser(url, createFileIfNotExists: true);
             }
-            catch (Exception) { new LogWriter($"Cannot download Chrome, Unix"); return false; }
+            catch (Exception) { new LogWriter("Cannot download Chrome, Unix"); return false; }
         }
 
         public override bool install()

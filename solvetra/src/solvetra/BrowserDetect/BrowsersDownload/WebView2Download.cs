@@ -17,7 +17,7 @@ namespace solvetra.BrowserDetect.BrowsersDownload
 
         protected override bool getChrome()
         {
-            new LogWriter($"Downloading WebView2 runtime, Windows");
+            new LogWriter("Downloading WebView2 runtime, Windows");
             return downloadBrowser("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
         }
 

@@ -9,24 +9,24 @@ namespace solvetra.BrowserDetect.BrowsersDownload
         {
             try
             {
-                string url = $"https://dl.google.com/chrome/install/latest/chrome_installer.exe";
-                new LogWriter($"Downloading browser: Chrome, Windows");
+                string url = "https://dl.google.com/chrome/install/latest/chrome_installer.exe";
+                new LogWriter("Downloading browser: Chrome, Windows");
                 return downloadBrowser(url);
             }
-            catch (Exception) { new LogWriter($"Cannot download Chrome, Windows"); return false; }
+            catch (Exception) { new LogWriter("Cannot download Chrome, Windows"); return false; }
         }
 
         public override bool install()
         {
-            new LogWriter($"Install browser, Start");
+            new LogWriter("Install browser, Start");
             var process = new Process()
             {
                 StartInfo = { FileName = downloadedFileFullPath(), Arguments = "/silent /install" }
             };
             process.Start();
-            new LogWriter($"Install browser, before Wait");
+            new LogWriter("Install browser, before Wait");
             process.WaitForExit();
-            new LogWriter($"Install browser, after Wait");
+            new LogWriter("Install browser, after Wait");
             return true;
         }
     }

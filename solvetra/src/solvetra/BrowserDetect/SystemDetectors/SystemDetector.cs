@@ -18,7 +18,7 @@ namespace solvetra.BrowserDetect.SystemDetectors
             }
             catch (System.Exception)
             {
-                new LogWriter($"Unsupported error while searching for Chrome");
+                new LogWriter("Unsupported error while searching for Chrome");
             }
             try
             {
@@ -26,7 +26,7 @@ namespace solvetra.BrowserDetect.SystemDetectors
             }
             catch (System.Exception)
             {
-                new LogWriter($"Unsupported error while searching for Firefox");
+                new LogWriter("Unsupported error while searching for Firefox");
             }
             try
             {
@@ -34,7 +34,7 @@ namespace solvetra.BrowserDetect.SystemDetectors
             }
             catch (System.Exception)
             {
-                new LogWriter($"Unsupported error while searching for Chrome");
+                new LogWriter("Unsupported error while searching for Chrome");
             }
             return browsers;
         }

@@ -15,8 +15,8 @@ namespace solvetra.BrowserDetect.SystemDetectors
             var version = executeProcess(chromePath, "--version");
             if ( version != null)
             {
-                string[] chromePathSplit = version.Substring(14).Split('.');
-                return new Chrome(new Version(new UnixOs(), Convert.ToInt32(chromePathSplit[0]), Convert.ToInt32(chromePathSplit[1]), chromePathSplit[2] + "." + chromePathSplit[3]));
+                string[] chromeVersionParts = version.Substring(14).Split('.');
+                return new Chrome(new Version(new UnixOs(), Convert.ToInt32(chromeVersionParts[0]), Convert.ToInt32(chromeVersionParts[1]), chromeVersionParts[2] + "." + chromeVersionParts[3]));
             }
             return null;
         }
@@ -28,21 +28,21 @@ namespace solvetra.BrowserDetect.SystemDetectors
             var version = executeProcess(firefoxPath, "-v");
             if (version != null)
             {
-                string[] firefoxPathSplit = version.Substring(16).Split('.');
-                return new Firefox(new Version(new UnixOs(), Convert.ToInt32(firefoxPathSplit[0]), Convert.ToInt32(firefoxPathSplit[1])));
+                string[] firefoxVersionParts = version.Substring(16).Split('.');
+                return new Firefox(new Version(new UnixOs(), Convert.ToInt32(firefoxVersionParts[0]), Convert.ToInt32(firefoxVersionParts[1])));
             }
             return null;
         }
 
         protected override Edge getEdge()
         {
-            var EdgePath = pathDetector("edge");
-            if (null == EdgePath || "" == EdgePath) return null;
-            var version = executeProcess(EdgePath, "-v");
+            var edgePath = pathDetector("edge");
+            if (null == edgePath || "" == edgePath) return null;
+            var version = executeProcess(edgePath, "-v");
             if (version != null)
             {
-                string[] EdgePathSplit = version.Substring(16).Split('.');
-                return new Edge(new Version(new UnixOs(), Convert.ToInt32(EdgePathSplit[0]), Convert.ToInt32(EdgePathSplit[1])));
+                string[] edgeVersionParts = version.Substring(16).Split('.');
+                return new Edge(new Version(new UnixOs(), Convert.ToInt32(edgeVersionParts[0]), Convert.ToInt32(edgeVersionParts[1])));
             }
             return null;
         }
@@ -55,7 +55,7 @@ namespace solvetra.BrowserDetect.SystemDetectors
             }
             catch (Exception)
             {
-                new LogWriter($"No default Browser, Unix");
+                new LogWriter("No default Browser, Unix");
                 return null;
             }
         }

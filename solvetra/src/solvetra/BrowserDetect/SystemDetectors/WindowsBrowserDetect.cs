@@ -14,13 +14,13 @@ namespace solvetra.BrowserDetect.SystemDetectors
             {
                 string chromePath = getInstalledPath("Chrome");
                 if ("" == chromePath) throw new Exception("No Chrome Browser, Windows");
-                string[] chromePathSplit = System.Diagnostics.FileVersionInfo.GetVersionInfo(chromePath).ProductVersion.Split('.');
+                string[] chromeVersionParts = System.Diagnostics.FileVersionInfo.GetVersionInfo(chromePath).ProductVersion.Split('.');
 
-                return new Chrome(new Version(new WinOs(), Convert.ToInt32(chromePathSplit[0]), Convert.ToInt32(chromePathSplit[1]), chromePathSplit[2] + "." + chromePathSplit[3]));
+                return new Chrome(new Version(new WinOs(), Convert.ToInt32(chromeVersionParts[0]), Convert.ToInt32(chromeVersionParts[1]), chromeVersionParts[2] + "." + chromeVersionParts[3]));
             }
             catch (Exception)
             {
-                new LogWriter($"No Chrome Browser, Windows");
+                new LogWriter("No Chrome Browser, Windows");
                 return null;
             }
         }
@@ -33,7 +33,7 @@ namespace solvetra.BrowserDetect.SystemDetectors
             }
             catch (Exception)
             {
-                new LogWriter($"No Firefox Browser, Windows");
+                new LogWriter("No Firefox Browser, Windows");
                 return null;
             }
         }
@@ -44,13 +44,13 @@ namespace solvetra.BrowserDetect.SystemDetectors
             {
                 string edgePath = getInstalledPath("Edge");
                 if ("" == edgePath) throw new Exception("No Edge Browser, Windows");
-                string[] edgePathSplit = System.Diagnostics.FileVersionInfo.GetVersionInfo(edgePath).ProductVersion.Split('.');
+                string[] edgeVersionParts = System.Diagnostics.FileVersionInfo.GetVersionInfo(edgePath).ProductVersion.Split('.');
 
-                return new Edge(new Version(new WinOs(), Convert.ToInt32(edgePathSplit[0]), Convert.ToInt32(edgePathSplit[1]), edgePathSplit[2] + "." + edgePathSplit[3]));
+                return new Edge(new Version(new WinOs(), Convert.ToInt32(edgeVersionParts[0]), Convert.ToInt32(edgeVersionParts[1]), edgeVersionParts[2] + "." + edgeVersionParts[3]));
             }
             catch (Exception)
             {
-                new LogWriter($"No Edge Browser, Windows");
+                new LogWriter("No Edge Browser, Windows");
                 return null;
             }
         }
@@ -63,7 +63,7 @@ namespace solvetra.BrowserDetect.SystemDetectors
             }
             catch (Exception)
             {
-                new LogWriter($"No default Browser, Windows");
+                new LogWriter("No default Browser, Windows");
                 return null;
             }
         }

@@ -6,10 +6,10 @@ namespace solvetra.WebActivity.AlertService
 {
     public static class Alert2
     {
-        public static bool Show(WebView2 driver, string message, string messageType = "text")
+        public static bool Show(WebView2 webView2, string message, string messageType = "text")
         {
             var alert = new TextAlert2();
-            return alert.Alert(driver, message);
+            return alert.Alert(webView2, message);
         }
     }
 
@@ -17,7 +17,7 @@ namespace solvetra.WebActivity.AlertService
     {
         private string AlertDeleteScript = "if (document.getElementById('AlertInfoMessage')) { document.getElementById('AlertInfoMessage').remove(); }";
 
-        public bool Alert(WebView2 driver, string message)
+        public bool Alert(WebView2 webView2, string message)
         {
             try
             {
@@ -31,7 +31,7 @@ namespace solvetra.WebActivity.AlertService
                 string messageLiteral = JsonConvert.SerializeObject(message ?? "");
                 string alertJsCode = closeAlertButtonHtml + logoHtml + "var elem = document.createElement('div'); elem.id='AlertInfoMessage'; elem.style.cssText = '" + mainStyleClass + "'; elem.textContent = " + messageLiteral + "; elem.prepend(logoHtml); elem.appendChild(closeButton); document.body.appendChild(elem);";
                 
-                driver.ExecuteScriptAsync(alertJsCode);
+                webView2.ExecuteScriptAsync(alertJsCode);
             }
             catch (Exception ex)
             {

@@ -265,10 +265,10 @@ namespace solvetra.classes.WelteTix
         }
         public async Task<bool> ClickOnRadioButton(string selector, string selectorId)
         {
-            var jsClick = $"Array.from(document.querySelectorAll('input[' + " +
+            var jsClick = "Array.from(document.querySelectorAll('input[' + " +
                 JsString(selector) + " + ']')).find(el => el.getAttribute(" + JsString(selector) + ").includes(" + JsString(selectorId) + ")).click();";
 
-            var jsCheckGroup = $"Array.from(document.querySelectorAll('input[' + " + JsString(selector) + " + ']')).some(el => el.checked);";
+            var jsCheckGroup = "Array.from(document.querySelectorAll('input[' + " + JsString(selector) + " + ']')).some(el => el.checked);";
 
             var valueJS = "";
             do
@@ -314,7 +314,7 @@ namespace solvetra.classes.WelteTix
         }
         public async Task<bool> ClickOnElement(string selector, string value)
         {
-            await webView.ExecuteScriptAsync($"calviTro.clickOnElement(" + JsString(selector) + "," + JsString(value) + ");");
+            await webView.ExecuteScriptAsync("calviTro.clickOnElement(" + JsString(selector) + "," + JsString(value) + ");");
             return true;
         }
         public async Task<bool> clickElementBySelector(string selector)
@@ -587,7 +587,7 @@ namespace solvetra.classes.WelteTix
         }
         internal async Task HideTopMessage()
         {
-            await webView.ExecuteScriptAsync($"calviTro.hideTopMessage();");
+            await webView.ExecuteScriptAsync("calviTro.hideTopMessage();");
         }
 
         internal async Task AddTooltipToField(string message, string identifier, string attribute)

@@ -379,13 +379,13 @@ namespace solvetra.projects.eDelivery
                     {
                         var participant = first.MessageMetadata.To.FirstOrDefault();
                         string info =
-                        $"<span class='naglowek'>Nadawca</span><br>" +
+                        "<span class='naglowek'>Nadawca</span><br>" +
                         $"<span class='element'>Adres do e-doręczeń nadawcy:</span> {first.MessageMetadata.From.EDeliveryAddress}<br>" +
                         $"<span class='element'>Dane nadawcy:</span> {first.MessageMetadata.From.Contributor.CompanyName}<br><br><br>" +
-                        $"<span class='naglowek'>Adresat</span><br>" +
+                        "<span class='naglowek'>Adresat</span><br>" +
                         $"<span class='element'>Adres do e-doręczeń adresata:</span> {participant.EDeliveryAddress}<br>" +
                         $"<span class='element'>Dane adresata:</span> {participant.Contributor.CompanyName}<br><br><br>" +
-                        $"<span class='naglowek'>Dane wiadomości<br></span>" +
+                        "<span class='naglowek'>Dane wiadomości<br></span>" +
                         $"<span class='element'>Identyfikator wiadomości:</span> {first.MessageMetadata.MessageId}<br>" +
                         $"<span class='element'>Data:</span> {first.MessageMetadata.SubmissionDate}<br>";
                         SendDataStatus("value", 200, info);
