@@ -1,3 +1,7 @@
+using solvetra.classes.AppClasses;
+using solvetra.classes.Models;
+using solvetra.projects;
+using solvetra.WebActivity.LoginService;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Newtonsoft.Json;
@@ -6,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using System.Web;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -14,7 +19,7 @@ using System.Xml.XPath;
 namespace solvetra
 {
     //e-Płatnik
-    public class EPlatnikWebview : solvetra.classes.AppClasses.WebviewProgressForm, solvetra.projects.IProject
+    public class EPlatnikWebview : WebviewProgressForm, IProject
     {
         private string SiteUrl = "https://www.zus.pl/portal/obszar-ogolny.npi";
         private string SiteUrlPlatnik = "https://www.zus.pl/portal/eplMain.npi#EPL0017";
@@ -38,7 +43,7 @@ namespace solvetra
             sourceUrl = SiteUrl;
         }
 
-        void solvetra.projects.IProject.Start()
+        void IProject.Start()
         {
             Init();
         }
@@ -58,12 +63,12 @@ namespace solvetra
 
             webView2.CoreWebView2.NavigationCompleted += checkUrl;
 
-            solvetra.WebActivity.LoginService.StandardLogin login = new solvetra.WebActivity.LoginService.StandardLogin(this, paramsParser);
+            StandardLogin login = new StandardLogin(this, paramsParser);
             login.HandleLoginSteps();
 
             Title = "e-Płatnik";
         }
-        private async System.Threading.Tasks.Task<bool> getAuthData()
+        private async Task<bool> getAuthData()
         {
             _userAgent = webView.Settings.UserAgent;
 
@@ -72,7 +77,7 @@ namespace solvetra
             bool success = false;
             do
             {
-                await System.Threading.Tasks.Task.Delay(500);
+                await Task.Delay(500);
                 tryCount++;
 
                 string resSessionVerify = await webView.ExecuteScriptAsync("document.querySelector('meta[http-equiv=\"X-Session-Verify\"]').content");
@@ -102,7 +107,7 @@ namespace solvetra
                     if (!_startUploadFile)
                     {
                         HideBrowser();
-                        await System.Threading.Tasks.Task.Delay(2000);
+                        await Task.Delay(2000);
                         Progress(20, "Przejście do obszaru e-Płatnika");
                         webView.Navigate(SiteUrlPlatnik);
                     }
@@ -191,7 +196,7 @@ namespace solvetra
             }
         }
 
-        private async System.Threading.Tasks.Task<bool> _loadNIPContext()
+        private async Task<bool> _loadNIPContext()
         /*
         - jeśli lista firm jest pusta = wyświetl okno z informacją, że nie ma żadnej firmy dostępnej
         - jeśli plik KEDU ma firmę na liście, to kliknij na nią
@@ -205,21 +210,21 @@ namespace solvetra
                 bool zusosw = xmlParams.Root.Elements().Any(x => x.Name.LocalName == "ZUSOSW");
                 var platnikElements = xmlParams.Descendants().Where(x => x.Name.LocalName == "p1" && x.Parent.Name.LocalName == (zusosw ? "I" : "II"));
                 string xmlNIP = platnikElements.FirstOrDefault()?.Value; //pobierz NIP bez interpretacji klasy
-                await System.Threading.Tasks.Task.Delay(500);
+                await Task.Delay(500);
                 string isNip = await webView.ExecuteScriptAsync("Array.from(document.querySelectorAll('span')).some(span => span.textContent.includes(" + JsonConvert.SerializeObject(xmlNIP) + "));");
 
                 if (isNip != "true" && xmlNIP != null && xmlNIP.Length == 10 && xmlNIP.All(char.IsDigit))
                 {
                     await webView.ExecuteScriptAsync("document.querySelector('#zusnpi_layout_pagetitle_ChangeContextPane_0 a').click()"); //zmień kontekst
-                    await System.Threading.Tasks.Task.Delay(500);
+                    await Task.Delay(500);
                     webViewTools.SetValueElementById("dijit_form_TextBox_2", xmlNIP); //wsaw nip firmy do pola
-                    await System.Threading.Tasks.Task.Delay(500);
+                    await Task.Delay(500);
                     await webView.ExecuteScriptAsync("document.querySelector('#dijit_form_Button_4_label').click()"); //znajdź firmę po nip
-                    await System.Threading.Tasks.Task.Delay(500);
+                    await Task.Delay(500);
                     if (await webView.ExecuteScriptAsync(@"document.querySelectorAll('#dojox_grid__View_0 > div > div > div > div').length") == "1")
                     {
                         await webView.ExecuteScriptAsync(@"document.querySelector('#dojox_grid__View_0 > div > div > div > div > table > tbody > tr').click()"); //znaleziono firmę - kliknij daną firmę w 'Wybierz z poniższej listy:' i potwierdź 
-                        await System.Threading.Tasks.Task.Delay(500);
+                        await Task.Delay(500);
                         await webView.ExecuteScriptAsync("document.querySelector('#dijit_form_Button_6_label').click()");
                         webView.Navigate(SiteUrlPlatnik);
                     }
@@ -239,7 +244,7 @@ namespace solvetra
             return true;
         }
 
-        private async System.Threading.Tasks.Task<importDokumentowResponse> importDokumentowGrid()
+        private async Task<importDokumentowResponse> importDokumentowGrid()
         {
             string url = "https://www.zus.pl/portal/eplatnik/kreatory/import/importDokumentowGrid.npi";
 
@@ -264,7 +269,7 @@ namespace solvetra
             return null;
         }
 
-        private async System.Threading.Tasks.Task<responseZapiszDokument> eplZapiszDokument()
+        private async Task<responseZapiszDokument> eplZapiszDokument()
         {
             string url = "https://www.zus.pl/portal/eplatnik/kreatory/import/eplZapiszDokument.npi";
 
@@ -288,7 +293,7 @@ namespace solvetra
             return null;
         }
 
-        private async System.Threading.Tasks.Task<bool> uploadFile()
+        private async Task<bool> uploadFile()
         {
             bool success = false;
             string url = "https://www.zus.pl/portal/fileUpload.npi";
@@ -296,10 +301,10 @@ namespace solvetra
             try
             {
                 var formData = new MultipartFormDataContent();
-                var UploadedFile = new ByteArrayContent(System.IO.File.ReadAllBytes(paramsParser.filePath));
-                string MimeType = MimeMapping.GetMimeMapping(System.IO.Path.GetFileName(paramsParser.filePath));
-                UploadedFile.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(MimeType);
-                formData.Add(UploadedFile, "uploadedFile", System.IO.Path.GetFileName(paramsParser.filePath));
+                var uploadedFile = new ByteArrayContent(System.IO.File.ReadAllBytes(paramsParser.filePath));
+                string mimeType = MimeMapping.GetMimeMapping(System.IO.Path.GetFileName(paramsParser.filePath));
+                uploadedFile.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(mimeType);
+                formData.Add(uploadedFile, "uploadedFile", System.IO.Path.GetFileName(paramsParser.filePath));
                 formData.Add(new StringContent(_uploaderId), "uploaderId");
 
                 var response = await zusSendPostData(url, formData);
@@ -315,7 +320,7 @@ namespace solvetra
             return success;
         }
 
-        private async System.Threading.Tasks.Task<bool> ImportKedu_wyborDanych()
+        private async Task<bool> ImportKedu_wyborDanych()
         {
 
             string url = "https://www.zus.pl/portal/eplatnik/kreatory/import/ImportKedu_wyborDanych.npi";
@@ -338,7 +343,7 @@ namespace solvetra
             return false;
         }
 
-        private async System.Threading.Tasks.Task<HttpClientHandler> getHttpClientHandler()
+        private async Task<HttpClientHandler> getHttpClientHandler()
         {
             var cookies = await webView.CookieManager.GetCookiesAsync(webView.Source);
 
@@ -355,7 +360,7 @@ namespace solvetra
             return handler;
         }
 
-        public async System.Threading.Tasks.Task<solvetra.classes.Models.ResponseData> zusSendPostData(string url, MultipartFormDataContent formData = null)
+        public async Task<ResponseData> zusSendPostData(string url, MultipartFormDataContent formData = null)
         {
             HttpClientHandler handler = await getHttpClientHandler();
 

@@ -25,7 +25,6 @@ namespace solvetra.ParamsParser
         {
             if (args.Length >= argumentsExpectedCount)
             {
-                var converter = new XmlToModelConverter();
                 int argIndex = 1;
 
                 if (args[argIndex] != "")

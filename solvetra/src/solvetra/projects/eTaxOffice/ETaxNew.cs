@@ -162,7 +162,7 @@ namespace solvetra.projects.eTaxOffice
 
         async Task<string> GetUPOAsync(string token, bool closeApp = true)
         {
-            var upoSucceessMessage = string.Empty;
+            var upoSuccessMessage = string.Empty;
             if (closeApp)
                 _isWaitingForUpo = true;
             else
@@ -191,8 +191,8 @@ namespace solvetra.projects.eTaxOffice
                                     }
                             }"))
                         ?.FirstOrDefault(item => {
-                            var s = (DateTime)item["submitDate"];
-                            return s >= StartDate && s <= StartDate.AddMinutes(30) &&
+                            var submitDate = (DateTime)item["submitDate"];
+                            return submitDate >= StartDate && submitDate <= StartDate.AddMinutes(30) &&
                                 item["statusMessage"].ToString().Contains("Document_Status_DocumentReceived");
                         });
                     if (itemToken != null)
@@ -208,30 +208,30 @@ namespace solvetra.projects.eTaxOffice
                 }
                 if (!string.IsNullOrEmpty(upoStatus.DocId))
                 {
-                    var success = await SendRequestAsync(HttpMethod.Get,
+                    var upoXml = await SendRequestAsync(HttpMethod.Get,
                         $"https://eurzad.datahub.mf.gov.pl/v1/document/xml/upo?documentId={upoStatus.DocId}&type=" + upoStatus.DocType,
                         token);
-                    if (string.IsNullOrEmpty(success))
-                        upoSucceessMessage = "Wysłano, ale nie udało się pobrać UPO";
+                    if (string.IsNullOrEmpty(upoXml))
+                        upoSuccessMessage = "Wysłano, ale nie udało się pobrać UPO";
                     else
-                        upoSucceessMessage = success;
+                        upoSuccessMessage = upoXml;
                 }
                 else
                 {
-                    upoSucceessMessage = "Wysłano, ale nie udało się pobrać UPO";
+                    upoSuccessMessage = "Wysłano, ale nie udało się pobrać UPO";
                 }
             }
             catch (Exception ex)
             {
-                upoSucceessMessage = "Wystąpił błąd: " + ex.Message;
+                upoSuccessMessage = "Wystąpił błąd: " + ex.Message;
             }
             finally
             {
                 await webView.ExecuteScriptAsync("calviTro.hideLoadingMessage();");
                 _isWaitingForUpo = false;
-                if (closeApp) ThreadAbortFunction(0, upoSucceessMessage);
+                if (closeApp) ThreadAbortFunction(0, upoSuccessMessage);
             }
-            return upoSucceessMessage;
+            return upoSuccessMessage;
         }
 
         private async Task<string> SendRequestAsync(HttpMethod httpMethod, string endpoint, string token, string payload = null)
