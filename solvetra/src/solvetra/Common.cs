@@ -197,8 +197,6 @@ namespace solvetra
         bool logsEnabled = true;
         public LogWriter(string logMessage, bool first = false)
         {
-            AppSettingsReader appSettingsReader = new AppSettingsReader();
-
             firstRun = first;
             if (logsEnabled) LogWrite(logMessage);
         }
@@ -225,7 +223,7 @@ namespace solvetra
                     txtWriter.WriteLine("");
                     txtWriter.WriteLine("------------------------------------------------------------");
                 }
-                txtWriter.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ": {0}", $"{logMessage}");
+                txtWriter.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ": {0}", logMessage);
             }
             catch (Exception ex)
             {
