@@ -41,6 +41,7 @@ namespace SolveTra.Tests
             Assert.Equal(new[] { "plik.txt" }, TempFileManager.GetFiles("zadanie-1").Select(Path.GetFileName));
             Assert.Equal(string.Empty, TempFileManager.GetFolder("nieznane"));
             Assert.Null(TempFileManager.GetFiles("nieznane"));
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), TempFileManager.GetFileName())));
 
             TempFileManager.CleanUpData("zadanie-1");
             Assert.False(Directory.Exists(first));

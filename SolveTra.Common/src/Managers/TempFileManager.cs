@@ -12,7 +12,7 @@ namespace SolveTra.Common.Managers
 		
 		public static string GetFileName()
 		{
-			return Path.GetFileName(Path.GetTempFileName());
+			return Path.GetRandomFileName();
 		}
 
 		public static string[]? GetFiles(string requestId)
