@@ -80,16 +80,18 @@ namespace SolveTra.Tests
         }
 
         [Fact]
-        public void DetectorFindsChromeAndItsVersion()
+        public void DetectorFindsChromeAndEdgeAndTheirVersions()
         {
-            WithProgramOnPath("google-chrome", "echo Google Chrome 131.0.6778.85\n", () =>
+            WithProgramOnPath("google-chrome", "echo Google Chrome 131.0.6778.85\n", () => WithProgramOnPath("microsoft-edge", "[ \"$1\" = --version ] && echo Microsoft Edge 132.0.2957.140\n", () =>
             {
-                var browser = new Detector().getBrowsers().Single(b => b.type() == "chrome");
+                var browsers = new Detector().getBrowsers();
+                var browser = browsers.Single(b => b.type() == "chrome");
 
                 Assert.Equal(131, browser.version().major);
                 Assert.Equal(0, browser.version().minor);
                 Assert.Equal("6778.85", browser.version().patch);
-            });
+                Assert.Equal(132, browsers.Single(b => b.type() == "edge").version().major);
+            }));
         }
 
         // Runs the check with a shell script of that name first on PATH

@@ -161,6 +161,7 @@ namespace SolveTra.Tests
             Assert.Equal(_folder, parser.attachmentsPath);
             Assert.True(parser.testing);
             Assert.Equal("", parser.epuapLogin);
+            Assert.EndsWith("?xFormsAppName=PismoOgolneDoPodmiotuPublicznego&xFormsFormName=Wniosek&xFormsOrigin=EXTERNAL", Member<string>(project, "sourceUrl"));
         }
 
         [Fact]

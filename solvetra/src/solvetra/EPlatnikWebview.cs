@@ -217,7 +217,7 @@ namespace solvetra
                 {
                     await webView.ExecuteScriptAsync("document.querySelector('#zusnpi_layout_pagetitle_ChangeContextPane_0 a').click()"); //zmień kontekst
                     await Task.Delay(500);
-                    webViewTools.SetValueElementById("dijit_form_TextBox_2", xmlNIP); //wsaw nip firmy do pola
+                    await webViewTools.SetValueElementById("dijit_form_TextBox_2", xmlNIP); //wsaw nip firmy do pola
                     await Task.Delay(500);
                     await webView.ExecuteScriptAsync("document.querySelector('#dijit_form_Button_4_label').click()"); //znajdź firmę po nip
                     await Task.Delay(500);

@@ -29,6 +29,7 @@ namespace solvetra {
         private bool _redirectToMobywatel = false;
         private bool isSuccess = false;
         private bool _startInbox = false;
+        private bool _endMessageShown = false;
         private string SiteUrl = "https://www.zus.pl/portal/obszar-ubezpieczonego.npi";
         
         public EzusWebview(EZusParser ParamsParser) : base(80000) {
@@ -206,11 +207,13 @@ namespace solvetra {
                     webView.Reload();
                 }
                 isEnd = true;
+                return;
             }
             
             
-            if (absoluteUri.IndexOf("https://www.zus.pl/portal/obszar-ogolny.npi") > -1 && _startUploadFile  && isEnd)
+            if (absoluteUri.IndexOf("https://www.zus.pl/portal/obszar-ogolny.npi") > -1 && _startUploadFile  && isEnd && !_endMessageShown)
             {
+                _endMessageShown = true;
                 if (isSuccess)
                 {
                     WebActivity.AlertService.Alert2.Show(webView2, "Wejdź w edycję dokumentu, a następnie go wyślij. Zmień kontekst jeśli nie widać dokumentu.","text");

@@ -27,7 +27,7 @@ namespace solvetra
         private bool _confirmSignFile;
         private bool _startSignFile;
         private bool _startDownloadFile;
-        string SiteUrl = "https://moj.gov.pl/praca-i-biznes/podpisz-dokument-elektronicznie-wykorzystaj-podpis-zaufany/usluga-online/signer/upload?xFormsAppName=SIGNER&amp;xFormsOrigin=EXTERNAL";
+        string SiteUrl = "https://moj.gov.pl/praca-i-biznes/podpisz-dokument-elektronicznie-wykorzystaj-podpis-zaufany/usluga-online/signer/upload?xFormsAppName=SIGNER&xFormsOrigin=EXTERNAL";
         string SignDocumentUrl = "https://moj.gov.pl/nforms/signer/signDocument";
         string ValidateDocumentUrl = "https://moj.gov.pl/nforms/rest/signer/file/validateDocument";
 

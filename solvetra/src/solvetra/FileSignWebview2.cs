@@ -170,6 +170,7 @@ namespace solvetra
             if (this._documentSigner == null || String.IsNullOrEmpty(this._documentSigner.SignRequestId) || String.IsNullOrEmpty(this._idFile))
             {
                 ThreadAbortFunction("Nie mozna pobrac podpisanego pliku: brak signRequestId lub documentId.");
+                return;
             }
 
             var url = "https://podpis.gov.pl/api/b4ds/document-signer/signed-document/" + this._documentSigner.SignRequestId + "/signed-document/" + this._idFile;

@@ -50,7 +50,7 @@ namespace solvetra
         {
             _paramsParser = paramsParser;
             sourceUrl =
-                "https://moj.gov.pl/pismo-ogolne/usluga-online/pages/xf/create.do?xFormsAppName=PismoOgolneDoPodmiotuPublicznego&amp;xFormsFormName=Wniosek&amp;xFormsOrigin=EXTERNAL";
+                "https://moj.gov.pl/pismo-ogolne/usluga-online/pages/xf/create.do?xFormsAppName=PismoOgolneDoPodmiotuPublicznego&xFormsFormName=Wniosek&xFormsOrigin=EXTERNAL";
         }
         void IProject.Start()
         {
@@ -530,7 +530,7 @@ namespace solvetra
             var generalFunctionsObj = new GeneralFunctions2();
             var nfWid = await webView2.ExecuteScriptAsync("window.sessionStorage.getItem('NF_WID')");
             nfWid = nfWid.Trim('"');
-            var departmentsData = await generalFunctionsObj.readRequest(_departmentsUrl + _paramsParser.departmentName,
+            var departmentsData = await generalFunctionsObj.readRequest(_departmentsUrl + Uri.EscapeDataString(_paramsParser.departmentName),
                 "application/json",
                 "GET", null, webView2, new[] { "NF_WID: " + nfWid });
 
@@ -647,7 +647,7 @@ namespace solvetra
             sendData = sendData.Replace("[Zalaczniki]", attachments);
             sendData = sendData.Replace("[TytulPisma]", EscapeJson(_paramsParser.signatureTitle));
             sendData = sendData.Replace("[TrescPisma]", EscapeJson(_paramsParser.signatureDescription));
-            sendData = sendData.Replace("[RodzajPisma]", _paramsParser.signatureKind);
+            sendData = sendData.Replace("[RodzajPisma]", EscapeJson(_paramsParser.signatureKind));
             sendData = sendData.Replace("[NazwaInnegoRodzajuPisma]", EscapeJson(_paramsParser.signatureKindOther));
 
             var formDataSend = await generalFunctionsObj.readRequest(

@@ -158,9 +158,10 @@ namespace telviRio
                     if (logFilePath != null)
                     {
                         var logMessageComplete = DateTime.Now.ToShortDateString() + @" " + DateTime.Now.ToLongTimeString() + @"|" + logMessage;
-                        StreamWriter streamWriter = new StreamWriter(logFilePath, true);
-                        streamWriter.WriteLine(logMessageComplete);
-                        streamWriter.Close();
+                        using (StreamWriter streamWriter = new StreamWriter(logFilePath, true))
+                        {
+                            streamWriter.WriteLine(logMessageComplete);
+                        }
                     }
 
                     repetition = true;
@@ -177,7 +178,7 @@ namespace telviRio
 
         protected virtual void ThreadAbortFunction(int exitCode, string outData)
         {
-            if (isEnd)
+            if (isEnd || exitCode != 0)
             {
                 LogWriter.ResultFile(outData, false, 1, true);
             }
@@ -209,7 +210,14 @@ namespace telviRio
 
             }
 
-            Text = _title + ": " + text;
+            if (InvokeRequired)
+            {
+                Invoke(new Action(() => Text = _title + ": " + text));
+            }
+            else
+            {
+                Text = _title + ": " + text;
+            }
 
         }
 

@@ -47,7 +47,7 @@ namespace solvetra.Managers
                 }
                 catch (Exception ex)
                 {
-
+                    new LogWriter("ceidg session cannot be read: " + ex.Message);
                 }
             }
             return session;

@@ -56,6 +56,7 @@ namespace solvetra.Managers
                 }
                 catch (Exception ex)
                 {
+                    new LogWriter("eTaxOffice session cannot be read: " + ex.Message);
                 }
 
             }

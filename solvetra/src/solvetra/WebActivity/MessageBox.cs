@@ -19,7 +19,7 @@ namespace solvetra.WebActivity
 
         public string SelectRolesForm(List<Role> roles)
         {
-            Form mBox = new Form();
+            using Form mBox = new Form();
             Label roleLabel = new Label();
 
             roleLabel.Text = "Wybierz rolę";
@@ -73,7 +73,7 @@ namespace solvetra.WebActivity
         
         public string SelectFromList<T>(List<T> items, string displayMember, string valueMember, string title = "Wybierz opcję", string description = "", int descriptionHeight = 30, int windowWidth = 460, bool required = false)
         {
-            Form mBox = new Form();
+            using Form mBox = new Form();
             mBox.Text = title;
             int componentWindowMargin = 40;
             

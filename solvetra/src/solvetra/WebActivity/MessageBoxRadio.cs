@@ -27,7 +27,7 @@ namespace solvetra.WebActivity
             string radioLabel, string selectedRadioItemId, string tooltipText = "")
         {
 
-            Form mBox = new Form();
+            using Form mBox = new Form();
             Label radioLabelView = new Label();
             this.selectedRadioItemId = selectedRadioItemId;
 
@@ -63,6 +63,10 @@ namespace solvetra.WebActivity
                 toolTip.AutoPopDelay = 50000;
                 toolTip.SetToolTip(tooltipIcon, tooltipText);
                 panel.Controls.Add(tooltipIcon);
+                mBox.FormClosed += delegate (object o, FormClosedEventArgs a) {
+                    tooltipIcon.Image.Dispose();
+                    toolTip.Dispose();
+                };
             }
 
             panel.Controls.Add(richText);

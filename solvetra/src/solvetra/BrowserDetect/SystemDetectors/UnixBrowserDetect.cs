@@ -36,12 +36,12 @@ namespace solvetra.BrowserDetect.SystemDetectors
 
         protected override Edge getEdge()
         {
-            var edgePath = pathDetector("edge");
+            var edgePath = pathDetector("microsoft-edge");
             if (null == edgePath || "" == edgePath) return null;
-            var version = executeProcess(edgePath, "-v");
+            var version = executeProcess(edgePath, "--version");
             if (version != null)
             {
-                string[] edgeVersionParts = version.Substring(16).Split('.');
+                string[] edgeVersionParts = version.Substring(15).Split('.');
                 return new Edge(new Version(new UnixOs(), Convert.ToInt32(edgeVersionParts[0]), Convert.ToInt32(edgeVersionParts[1])));
             }
             return null;
@@ -85,7 +85,7 @@ namespace solvetra.BrowserDetect.SystemDetectors
 
                 if (null != arguments) psi.Arguments = arguments;
 
-                var process = new Process { StartInfo = psi };
+                using var process = new Process { StartInfo = psi };
                 process.Start();
                 return process.StandardOutput.ReadToEnd().Trim();
                 

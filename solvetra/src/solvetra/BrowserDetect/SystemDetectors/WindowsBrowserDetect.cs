@@ -79,6 +79,7 @@ namespace solvetra.BrowserDetect.SystemDetectors
             }
 
             string[] browsersNames = baseRegistryInternetClientsStartMenu.GetSubKeyNames();
+            baseRegistryInternetClientsStartMenu.Close();
             string browserName = "";
             for (int i = 0; i < browsersNames.Length; i++)
             {
@@ -92,7 +93,10 @@ namespace solvetra.BrowserDetect.SystemDetectors
             if (browserName != "")
             {
                 string fullPathSubregistryPath = $"{internetClientsStartMenuPath}\\{browserName}\\shell\\open\\command";
-                return Registry.LocalMachine.OpenSubKey(fullPathSubregistryPath).GetValue(null).ToString().Trim('"');
+                using (RegistryKey commandRegistry = Registry.LocalMachine.OpenSubKey(fullPathSubregistryPath))
+                {
+                    return commandRegistry.GetValue(null).ToString().Trim('"');
+                }
             }
             else
             {

@@ -266,11 +266,11 @@ namespace solvetra.WebActivity.LoginService
                 
                 if (_parser.epuapLogin != "")
                 {
-                    _webviewProgressForm.webViewTools.SetValueElementById("loginForm:login", _parser.epuapLogin);
+                    await _webviewProgressForm.webViewTools.SetValueElementById("loginForm:login", _parser.epuapLogin);
                 }
                 if (_parser.epuapPass != "")
                 {
-                    _webviewProgressForm.webViewTools.SetValueElementById("loginForm:hasło", _parser.epuapPass);
+                    await _webviewProgressForm.webViewTools.SetValueElementById("loginForm:hasło", _parser.epuapPass);
                 }
 
                 if (userHasAuthData && !existErrors && !_startLogin && !popupExist && !pushOverlayFormExist)

@@ -44,7 +44,7 @@ namespace solvetra.classes.WelteTix
 
 
 
-        public async void SetValueElementById(string id, string value)
+        public async Task SetValueElementById(string id, string value)
         {
             await GetElementById(id, ".focus()");
             await GetElementById(id, ".scrollIntoView()");
@@ -221,13 +221,14 @@ namespace solvetra.classes.WelteTix
         {
 
             divId = divId.Replace("/", "\\/");
+            value = value ?? string.Empty;
 
             var valueJS = "-1";
             do
             {
                 await Task.Delay(250);
                 valueJS = await webView.ExecuteScriptAsync(@"calviTro.setValueInDynamicInput(" + JsString(divId) + ", " + JsString(value) + ");");
-                valueJS = valueJS.Replace("\"", "");
+                valueJS = JsonConvert.DeserializeObject<string>(valueJS);
             } while (valueJS != value);
 
             return valueJS == value;
@@ -238,13 +239,14 @@ namespace solvetra.classes.WelteTix
         {
 
             divId = divId.Replace("/", "\\/");
+            value = value ?? string.Empty;
 
             var valueJS = "-1";
             do
             {
                 await Task.Delay(250);
                 valueJS = await webView.ExecuteScriptAsync(@"calviTro.setValueInDynamicInputEForm(" + JsString(divId) + "," + JsString(value) + ");");
-                valueJS = valueJS.Replace("\"", "");
+                valueJS = JsonConvert.DeserializeObject<string>(valueJS);
             } while (valueJS != value);
 
             return valueJS == value;
@@ -293,7 +295,7 @@ namespace solvetra.classes.WelteTix
             {
                 await Task.Delay(250);
                 valueJS = await webView.ExecuteScriptAsync(@"calviTro.setValueInDynamicInputListBox(" + JsString(divId) + ", " + JsString(value) + ");");
-                valueJS = valueJS.Replace("\"", "");
+                valueJS = JsonConvert.DeserializeObject<string>(valueJS);
             } while (valueJS != value);
             return valueJS == value;
 
@@ -307,7 +309,7 @@ namespace solvetra.classes.WelteTix
             {
                 await Task.Delay(250);
                 valueJS = await webView.ExecuteScriptAsync(@"calviTro.setValueInDynamicInput3EForm(" + JsString(divId) + "," + JsString(value) + ");");
-                valueJS = valueJS.Replace("\"", "");
+                valueJS = JsonConvert.DeserializeObject<string>(valueJS);
             } while (valueJS != value);
 
             return valueJS == value;
@@ -538,7 +540,7 @@ namespace solvetra.classes.WelteTix
                 await Task.Delay(250);
                 newValue = JsString(value);
                 result = await webView.ExecuteScriptAsync(jsFunction + $"({JsString(attribute)},{JsString(fieldName)}, {newValue});");
-                result = result.Replace("\"", "");
+                result = JsonConvert.DeserializeObject<string>(result);
             } while (string.IsNullOrEmpty(result) || result == "null");
             return result == value;
         }
@@ -616,7 +618,7 @@ namespace solvetra.classes.WelteTix
                 })();
             ";
             var errorCheckJson = await webView.ExecuteScriptAsync(script);
-            errorCheckJson = errorCheckJson.Trim('"').Replace("\\\"", "\"");
+            errorCheckJson = JsonConvert.DeserializeObject<string>(errorCheckJson);
             var errorCheckResult = JsonConvert.DeserializeObject<projects.eTaxOffice.ErrorCheckResult>(errorCheckJson);
             var clientSideError = await webView.ExecuteScriptAsync("calviTro.hasErrors()");
             return errorCheckResult.AlertMessages.Any() || clientSideError=="true";
@@ -654,6 +656,7 @@ namespace solvetra.classes.WelteTix
 
         internal async Task<bool> SetValueInInput(string fieldName, string attribute, string value, bool isEform)
         {
+            value = value ?? string.Empty;
             fieldName = fieldName.Replace("/", "\\/");
             var script = string.Empty;
             if (isEform)
@@ -665,7 +668,7 @@ namespace solvetra.classes.WelteTix
             {
                 await Task.Delay(250);
                 valueJS = await webView.ExecuteScriptAsync(script);
-                valueJS = valueJS.Replace("\"", "");
+                valueJS = JsonConvert.DeserializeObject<string>(valueJS);
             } while (valueJS != value);
             return valueJS == value;
         }
